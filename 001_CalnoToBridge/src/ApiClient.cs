@@ -88,6 +88,12 @@ namespace CalnoTo.Bridge
             return long.TryParse(Convert.ToString(value), out parsed) ? parsed : fallback;
         }
 
+        public static int Int(IDictionary<string, object> source, string key, int fallback = 0)
+        {
+            long value = Long(source, key, fallback);
+            return value < int.MinValue || value > int.MaxValue ? fallback : (int)value;
+        }
+
         public static double Double(IDictionary<string, object> source, string key, double fallback = 0)
         {
             object value;
@@ -181,6 +187,44 @@ namespace CalnoTo.Bridge
         public Task<Dictionary<string, object>> SendCaptionsAsync(Dictionary<string, object> body, CancellationToken cancellationToken)
         {
             return RequestAsync(HttpMethod.Post, "/api/control/v1/bridge/captions", body, true, cancellationToken);
+        }
+
+        /// <summary>
+        /// Downloads a module file into path, resuming an earlier partial file from its length with
+        /// a Range request. A relative url is a path on the studio service. The caller checks size
+        /// and hash.
+        /// </summary>
+        public async Task DownloadFileAsync(string url, string path, long size, string version, string installationId, Action<long, long> progress, CancellationToken cancellationToken)
+        {
+            var address = Uri.IsWellFormedUriString(url, UriKind.Absolute) ? url : config.ServiceBaseUrl.TrimEnd('/') + url;
+            long have = File.Exists(path) ? new FileInfo(path).Length : 0;
+            if (size > 0 && have >= size) return;
+            using (var request = new HttpRequestMessage(HttpMethod.Get, address))
+            {
+                request.Headers.TryAddWithoutValidation("X-Module-Version", version);
+                if (!String.IsNullOrEmpty(installationId)) request.Headers.TryAddWithoutValidation("X-Installation-Id", installationId);
+                if (!String.IsNullOrEmpty(config.DeviceToken)) request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + config.DeviceToken);
+                if (have > 0) request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(have, null);
+                using (var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
+                {
+                    if (!response.IsSuccessStatusCode) throw new BridgeApiException("Не удалось скачать модуль: HTTP " + (int)response.StatusCode, (int)response.StatusCode, "");
+                    // A server that ignores the range sends the whole file, so the partial file is
+                    // started over.
+                    if (response.StatusCode != HttpStatusCode.PartialContent) have = 0;
+                    using (var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                    using (var output = new FileStream(path, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+                    {
+                        var buffer = new byte[1024 * 128];
+                        int read;
+                        while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken).ConfigureAwait(false)) > 0)
+                        {
+                            await output.WriteAsync(buffer, 0, read, cancellationToken).ConfigureAwait(false);
+                            have += read;
+                            if (progress != null) progress(have, size);
+                        }
+                    }
+                }
+            }
         }
 
         private async Task<Dictionary<string, object>> RequestAsync(HttpMethod method, string path, object body, bool authenticated, CancellationToken cancellationToken)

@@ -122,6 +122,11 @@ namespace CalnoTo.Bridge
             get { lock (sync) return host == null ? "" : host.Url + "?bridge=0.65.0&assets=" + host.AssetRevision; }
         }
 
+        /// <summary>
+        /// The avatar tab's install buttons: the motion-capture module, or the avatar module.
+        /// </summary>
+        public Task InstallAsync(CancellationToken token, bool tracking) { return tracking ? Tracking.InstallAsync(token) : InstallAsync(token); }
+
         public async Task InstallAsync(CancellationToken token)
         {
             lock (sync) { if (installing) throw new InvalidOperationException("Установка уже выполняется."); installing = true; }
@@ -137,7 +142,7 @@ namespace CalnoTo.Bridge
                 Directory.CreateDirectory(root);
                 HttpClient client = AppHttp.Client();
                 HttpResponseMessage response = await client.GetAsync(
-                    ProductInfo.BackendHttp + "/api/avatar/releases/download?v=" + DateTime.Now.Ticks, HttpCompletionOption.ResponseHeadersRead, token)
+                    config.ServiceBaseUrl + "/api/avatar/releases/download?v=" + DateTime.Now.Ticks, HttpCompletionOption.ResponseHeadersRead, token)
                     .ConfigureAwait(false);
                 string ver = AppDownload.VersionFromHeaders(response); AppDownload.AssertVersion(ver);
                 byte[] bytes = await response.Content.ReadAsByteArrayAsync();
@@ -152,14 +157,14 @@ namespace CalnoTo.Bridge
                     string name = AppDownload.UnpackZipEntry(temp, entry);
                     // Every archive entry must sit under "Avatar-<version>/". A single entry
                     // outside it aborts the install before anything replaces the live folder.
-                    if (!name.StartsWith("Avatar-" + ProductInfo.Version + "/")) throw new InvalidOperationException("Неверный состав архива.");
+                    if (!name.StartsWith("Avatar-" + Program.Version + "/")) throw new InvalidOperationException("Неверный состав архива.");
                 }
                 // Validation runs on the temporary folder. The installed module is swapped only
                 // after the new one passes, so a failed download leaves the old module in place.
                 await ValidateAsync(temp, token).ConfigureAwait(false);
                 Program.ReplaceFolder(final, Path.Combine(root, ".old-" + Guid.NewGuid().ToString("N")), temp);
                 ModulePackage.ClearRemoved(final);
-                Program.CleanupLegacyFolders(Path.GetDirectoryName(final), new[] { ProductInfo.Version }, "Avatar-");
+                Program.CleanupLegacyFolders(Path.GetDirectoryName(final), new[] { Program.Version }, "Avatar-");
                 // The running host is closed so that the next EnsureHost serves the newly
                 // installed files.
                 CloseHost();
@@ -490,6 +495,8 @@ namespace CalnoTo.Bridge
     {
         public string Key;
         public string Name;
+        public bool Virtual;
+        public AvatarCameraChoice(string key, string name, bool isVirtual) { Key = key; Name = name; Virtual = isVirtual; }
         public override string ToString() { return Name; }
     }
 }

@@ -25,6 +25,11 @@ namespace CalnoTo.Bridge
         // still fail after preview, so streaming must wait for this signal too.
         private Task motionReady;
         private string phase = "idle";
+        private CameraUsage usage;
+        /// <summary>
+        /// Who holds the camera now: nobody, a frame check, or a live avatar session.
+        /// </summary>
+        public enum CameraUsage { None, Check, Avatar }
         private bool installing;
         private bool listing;
         public AvatarTracking(AppConfig config) { this.config = config; }
@@ -52,6 +57,11 @@ namespace CalnoTo.Bridge
         public bool Installing { get { lock (gate) return installing; } }
         public bool Listing { get { lock (gate) return listing; } }
         public bool Running { get { lock (gate) return process != null; } }
+        public CameraUsage Usage { get { lock (gate) return process == null ? CameraUsage.None : usage; } }
+        /// <summary>
+        /// The avatar follows the camera when camera input is chosen and the module is installed.
+        /// </summary>
+        public bool Enabled { get { return config.AvatarInputMode == "camera" && Installed; } }
         private void Notify(string text, bool error = false) { if (Changed != null) Changed(text, error); }
         private void Refresh() { if (ControlsChanged != null) ControlsChanged(); }
         private Process Spawn(string path, string args)
@@ -174,7 +184,7 @@ namespace CalnoTo.Bridge
             motionReady = ready.Task;
             var current = Spawn(DirectoryPath, "");
             // lastFrame starts at the spawn time, so the 9 s stall timer counts from the start.
-            lock (gate) { process = current; state = null; lastFrame = DateTime.UtcNow; monitor = new CancellationTokenSource(); }
+            lock (gate) { process = current; usage = showPreview ? CameraUsage.Check : CameraUsage.Avatar; state = null; lastFrame = DateTime.UtcNow; monitor = new CancellationTokenSource(); }
             try { ProcessJson.WriteLine(current, new Dictionary<string, object> { { "cameraKey", cameraKey }, { "hands", hands }, { "body", body }, { "preview", showPreview } }); }
             catch (Exception e) { await StopAsync().ConfigureAwait(false); throw e; }
             reader = Task.Run(async delegate
@@ -271,6 +281,26 @@ namespace CalnoTo.Bridge
                 });
             }
             catch (Exception e) { await StopAsync().ConfigureAwait(false); throw e; }
+        }
+        /// <summary>
+        /// A live session with the saved camera, hands and body.
+        /// </summary>
+        public Task StartAsync(CancellationToken token) { return StartAsync(config.AvatarCameraKey, config.AvatarTrackHands, false, token, config.AvatarTrackBody); }
+        /// <summary>
+        /// Combo input: the hands come from their own camera when one is chosen, while the
+        /// microphone, started by the caller, drives the mouth.
+        /// </summary>
+        public Task StartComboAsync(string microphoneKey, string handCamera, CancellationToken token) { return StartAsync(string.IsNullOrEmpty(handCamera) ? config.AvatarCameraKey : handCamera, true, false, token, config.AvatarTrackBody); }
+        /// <summary>
+        /// Starts the frame check for a mode («Лицо», «Рука», «Тело», «Рука + тело», «Комбо»).
+        /// Returns false when a live session holds the camera.
+        /// </summary>
+        public async Task<bool> TryStartPreviewAsync(string mode, CancellationToken token)
+        {
+            if (Usage == CameraUsage.Avatar) return false;
+            bool hands = mode == "Рука" || mode == "Рука + тело" || mode == "Комбо", body = mode == "Тело" || mode == "Рука + тело";
+            await StartAsync(mode == "Комбо" && config.AvatarHandCamera.Length > 0 ? config.AvatarHandCamera : config.AvatarCameraKey, hands, true, token, body).ConfigureAwait(false);
+            return true;
         }
         public async Task WaitForTrackingAsync(CancellationToken token)
         {

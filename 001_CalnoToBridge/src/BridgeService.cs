@@ -143,6 +143,17 @@ namespace CalnoTo.Bridge
             SetServiceStatus("disconnected", "Введите новый одноразовый код из Студии");
         }
 
+        /// <summary>
+        /// Stores the OBS address and password (the password only in its protected form) for the
+        /// next connect.
+        /// </summary>
+        public void ConfigureObs(string url, string password)
+        {
+            config.ObsWebSocketUrl = (url ?? "").Trim();
+            config.ObsPassword = password ?? "";
+            ConfigStore.Save(config);
+        }
+
         public async Task<ObsStatus> ConnectObsAsync()
         {
             ObsStatus result = await obs.ConnectAsync(config.ObsWebSocketUrl, config.ObsPassword, stop.Token).ConfigureAwait(false);

@@ -79,7 +79,7 @@ namespace CalnoTo.Bridge {
                 // After a legacy copy the partial file still goes through the same size and hash
                 // checks as a fresh download before it is renamed to the final name.
                 if (!File.Exists(finalZip)) {
-                    await Api.DownloadFileAsync(BridgeRuntime.CaptionsUrl, partialZip, BridgeRuntime.CaptionsSizeBytes, BridgeRuntime.Version, Installation.Id, (have, total) => Notify("Скачиваем компоненты субтитров: " + AppInfo.Megabytes(have) + " / " + AppInfo.Megabytes(total)), token).ConfigureAwait(false);
+                    await api.DownloadFileAsync(BridgeRuntime.CaptionsUrl, partialZip, BridgeRuntime.CaptionsSizeBytes, BridgeRuntime.Version, config.DeviceId, (have, total) => Notify("Скачиваем компоненты субтитров: " + AppInfo.Megabytes(have) + " / " + AppInfo.Megabytes(total)), token).ConfigureAwait(false);
                     if (new FileInfo(partialZip).Length != BridgeRuntime.CaptionsSizeBytes) throw new InvalidOperationException("Загрузка модуля субтитров не завершилась.");
                     if (!string.Equals(FileSha256(partialZip), BridgeRuntime.CaptionsSha256, StringComparison.Ordinal)) throw new InvalidOperationException("Модуль субтитров повреждён. Скачайте установщик заново.");
                     // Only a partial file that passes both checks becomes the final zip, so a
@@ -100,11 +100,11 @@ namespace CalnoTo.Bridge {
                             // Entries with an empty name are directory entries; their folders are
                             // created on demand when files beneath them are written.
                             if (string.IsNullOrEmpty(entry.Name)) continue;
-                            string full = Path.GetFullPath(Path.Combine(install, entry.FullName.Replace("/", "\\")));
+                            string full = Path.GetFullPath(Path.Combine(install, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                             // Every resolved path must stay under the extraction directory; an
                             // entry such as "../x" resolves outside it and aborts the whole
                             // install.
-                            if (!full.StartsWith(Path.GetFullPath(install) + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("В модуле субтитров обнаружен запрещённый путь.");
+                            if (!full.StartsWith(Path.GetFullPath(install) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("В модуле субтитров обнаружен запрещённый путь.");
                             Directory.CreateDirectory(Path.GetDirectoryName(full));
                             using (Stream source = entry.Open(), output = new FileStream(full, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024)) source.CopyTo(output); extractedBytes += entry.Length; Notify("Проверяем модуль субтитров: " + AppInfo.Megabytes(extractedBytes) + " / 83.50 МБ");
                         }
@@ -188,10 +188,10 @@ namespace CalnoTo.Bridge {
         private async Task<Dictionary<string, object>> SendAsync(string action, string text = "", string phraseId = "", string boundSession = null, object[] segments = null) {
             // With no bound session given, the current session id is sent, which is empty after
             // StopAsync.
-            string body = json.Serialize(new Dictionary<string, object> { { "action", action }, { "text", text }, { "phrase_id", phraseId }, { "session_id", boundSession ?? sessionId }, { "sequence", sequence }, { "segments", segments ?? new object[0] }, { "translation_enabled", config.TranslationEnabled }, { "target_language", config.TranslationLanguage } });
+            Dictionary<string, object> body = new Dictionary<string, object> { { "action", action }, { "text", text }, { "phrase_id", phraseId }, { "session_id", boundSession ?? sessionId }, { "sequence", sequence }, { "segments", segments ?? new object[0] }, { "translation_enabled", config.TranslationEnabled }, { "target_language", config.TranslationLanguage } };
             // The sequence is increased only after a successful post, so a failed request resends
             // the same number.
-            using (CancellationTokenSource request = new CancellationTokenSource(TimeSpan.FromMinutes(2))) { Dictionary<string, object> result = await api.PostJsonAsync("/api/installations/heartbeat", body, request.Token).ConfigureAwait(false); ++sequence; return result; }
+            using (CancellationTokenSource request = new CancellationTokenSource(TimeSpan.FromMinutes(2))) { Dictionary<string, object> result = await api.SendCaptionsAsync(body, request.Token).ConfigureAwait(false); ++sequence; return result; }
         }
         public async Task CheckMicrophoneAsync(string microphone) {
             // Returns quietly while any capture, install, start or stop is in progress.

@@ -91,12 +91,17 @@ namespace CalnoTo.Bridge
         public string NowPlayingApp = "";
         public string CaptionMicrophone = "";
         public double CaptionThreshold = 0.008;
+        public int CaptionThreads = 2;
+        public string CaptionCpuMode = "auto";
+        public string CaptionLanguage = "ru";
+        public string TranslationLanguage = "en";
         public bool TranslationEnabled = false;
         public string TranslationDevice = "cpu";
         public string AvatarModel = "vita";
         public string AvatarMicrophone = "";
         public string AvatarInputMode = "voice";
         public string AvatarCameraKey = "";
+        public string AvatarHandCamera = "";
         public bool AvatarTrackHands = false;
         public bool AvatarTrackBody = false;
         public double AvatarThreshold = 0.008;
@@ -109,10 +114,25 @@ namespace CalnoTo.Bridge
         public List<CameraPlacement> CameraPlacements = new List<CameraPlacement>();
 
         /// <summary>
+        /// The official site, with a trailing slash. The OfficialBaseUrl key in the appSettings of
+        /// ZalteTra.exe.config can point it elsewhere, for example at a local test service.
+        /// </summary>
+        public static string OfficialBaseUrl
+        {
+            get
+            {
+                var configured = System.Configuration.ConfigurationManager.AppSettings["OfficialBaseUrl"];
+                return (String.IsNullOrWhiteSpace(configured) ? "https://calnoto.example" : configured.Trim()).TrimEnd('/') + "/";
+            }
+        }
+
+        /// <summary>
         /// Only the DPAPI-protected form is serialized. Reading returns an empty string when the
         /// stored value cannot be decrypted, for example under another Windows user.
         /// </summary>
+        [ScriptIgnore]
         public string DeviceToken { get { return SecretStore.Unprotect(DeviceTokenProtected); } set { DeviceTokenProtected = SecretStore.Protect(value); } }
+        [ScriptIgnore]
         public string ObsPassword { get { return SecretStore.Unprotect(ObsPasswordProtected); } set { ObsPasswordProtected = SecretStore.Protect(value); } }
 
         public void Normalize()
@@ -149,6 +169,7 @@ namespace CalnoTo.Bridge
             AvatarModel = AvatarService.ModelId(AvatarModel);
             AvatarInputMode = AvatarInputMode == "camera" ? "camera" : "voice";
             AvatarCameraKey = AvatarCameraKey ?? "";
+            AvatarHandCamera = AvatarHandCamera ?? "";
             if (Double.IsNaN(AvatarThreshold) || Double.IsInfinity(AvatarThreshold)) AvatarThreshold = 0.008;
             AvatarThreshold = Math.Max(0.001, Math.Min(0.1, AvatarThreshold));
             // Port 0 means no fixed port. Values outside 1024–65535 are reset to it.

@@ -299,7 +299,7 @@ namespace CalnoTo.Bridge
             // hidden in camera mode. Moving add calls across this range changes which controls get
             // hidden.
             int voiceStart = flow.RowCount;
-            add(paragraph("2. Выберите микрофон и проверьте голос")); avatarMicrophone = new ReadableComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 700, BackColor = field, ForeColor = text, Font = Font }; avatarMicrophone.SelectedIndexChanged += (sender, args) => RefreshAvatarControls(); add(avatarMicrophone);
+            add(paragraph("2. Выберите микрофон и проверьте голос")); avatarMicrophone = new ReadableComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 700, BackColor = field, ForeColor = text, Font = Font }; avatarMicrophone.SelectedIndexChanged += (sender, args) => { if (avatarMicrophone.SelectedItem is AvatarMicrophoneChoice choice && choice.Key != config.AvatarMicrophone) { config.AvatarMicrophone = choice.Key; ConfigStore.Save(config); } RefreshAvatarControls(); }; add(avatarMicrophone);
             avatarRefresh = Button("Обновить список микрофонов", false); avatarRefresh.Width = 290; avatarRefresh.Click += (sender, args) => LoadAvatarMicrophones(); add(avatarRefresh);
             avatarLevel = new ProgressBar { Width = 700, Height = 16, Minimum = 0, Maximum = 100 }; add(avatarLevel);
             avatarSensitivity = new ReadableComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 440, BackColor = field, ForeColor = text, Font = Font };
@@ -316,8 +316,8 @@ namespace CalnoTo.Bridge
             avatarCameraPanel = BuildAvatarTrackingPanel(); add(avatarCameraPanel);
             var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Width = 760, BackColor = background };
             avatarCheck = Button("Проверить голос · 8 секунд", false); avatarCheck.Width = 245; avatarStart = Button("Начать", true); avatarStart.Width = 125; avatarStop = Button("Остановить", false); avatarStop.Width = 140;
-            avatarCheck.Click += async (sender, args) => { avatarCheck.Enabled = false; try { await bridge.Avatar.TestVoiceAsync(); } catch (Exception error) { AvatarError(error); } RefreshAvatarControls(); };
-            avatarStart.Click += async (sender, args) => { avatarStart.Enabled = false; try { await bridge.Avatar.StartAsync(); } catch (Exception error) { AvatarError(error); } RefreshAvatarControls(); };
+            avatarCheck.Click += async (sender, args) => { avatarCheck.Enabled = false; try { await bridge.Avatar.CheckAsync(AvatarMicrophoneKey(), lifetime.Token); } catch (Exception error) { AvatarError(error); } RefreshAvatarControls(); };
+            avatarStart.Click += async (sender, args) => { avatarStart.Enabled = false; try { await bridge.Avatar.StartAsync(AvatarMicrophoneKey()); } catch (Exception error) { AvatarError(error); } RefreshAvatarControls(); };
             avatarStop.Click += async (sender, args) => { avatarStop.Enabled = false; try { await bridge.Avatar.StopAsync(); } catch (Exception error) { AvatarError(error); } RefreshAvatarControls(); };
             actions.Controls.Add(avatarCheck); actions.Controls.Add(avatarStart); actions.Controls.Add(avatarStop); add(actions);
             avatarPreview = Button("Посмотреть аватара в движении", false); avatarPreview.Width = 320; avatarPreview.Click += (sender, args) => { try { bridge.Avatar.OpenPreview(); } catch (Exception error) { AvatarError(error); } }; add(avatarPreview);
@@ -514,7 +514,7 @@ namespace CalnoTo.Bridge
         /// </summary>
         private async Task LoadAvatarCameras()
         {
-            var cameras = await bridge.Avatar.Tracking.ListCamerasAsync(); avatarCamera.Items.Clear();
+            var cameras = await bridge.Avatar.Tracking.DevicesAsync(lifetime.Token); avatarCamera.Items.Clear();
             foreach (var camera in cameras) { avatarCamera.Items.Add(camera); if (camera.Key == config.AvatarCameraKey) avatarCamera.SelectedItem = camera; }
             if (avatarCamera.Items.Count == 1) avatarCamera.SelectedIndex = 0;
         }
@@ -535,22 +535,20 @@ namespace CalnoTo.Bridge
             captionInstall.Width = 235;
             captionInstall.Click += async (sender, args) => {
                 captionInstall.Enabled = false;
-                try { await captions.InstallAsync(); await LoadCaptionMicrophonesAsync(); }
+                try { await captions.InstallAsync(lifetime.Token); await LoadCaptionMicrophonesAsync(); }
                 catch (Exception error) { captionsStatus.Text = error.Message; captionsStatus.ForeColor = red; Log.Write("Модуль субтитров: " + error.GetType().Name + ": " + error.Message); }
                 RefreshCaptionControls();
             };
             var micLabel = new Label { Text = "Микрофон", ForeColor = text, Width = 800, Height = 25, Margin = new Padding(0, 22, 0, 0) };
             captionMicrophone = new ReadableComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 720, Height = 34, BackColor = field, ForeColor = text, Font = Font };
-            captionMicrophone.SelectedIndexChanged += (sender, args) => RefreshCaptionControls();
+            captionMicrophone.SelectedIndexChanged += (sender, args) => { if (captionMicrophone.SelectedItem is CaptionMicrophone choice && choice.Key != config.CaptionMicrophone) { config.CaptionMicrophone = choice.Key; ConfigStore.Save(config); } RefreshCaptionControls(); };
             captionRefresh = Button("Обновить список микрофонов", false); captionRefresh.Width = 270; captionRefresh.Click += async (sender, args) => await LoadCaptionMicrophonesAsync();
             var levelLabel = new Label { Text = "Уровень звука · индикатор работает после запуска", ForeColor = muted, Width = 800, Height = 25, Margin = new Padding(0, 14, 0, 0) };
             captionCheck = Button("Проверить микрофон (8 секунд)", false); captionCheck.Width = 320;
             captionCheck.Click += async (sender, args) => {
                 captionCheck.Enabled = false; captionsStatus.Text = "Проверяем микрофон. Эта проверка не запускает субтитры.";
-                // The result text is classed as an error only when it contains the phrase meaning
-                // "did not send". Changing that wording in the caption service would silently turn
-                // failures green.
-                try { var result = await captions.TestMicrophoneAsync(captionMicrophone.SelectedItem as CaptionMicrophone, 8000); captionsStatus.Text = result; captionsStatus.ForeColor = !result.Contains("не прислал") ? muted : red; }
+                // The result reaches the status line through captions.Changed.
+                try { var microphone = captionMicrophone.SelectedItem as CaptionMicrophone; await captions.CheckMicrophoneAsync(microphone == null ? "" : microphone.Key); }
                 catch (Exception error) { captionsStatus.Text = error.Message; captionsStatus.ForeColor = red; Log.Write("Проверка микрофона: " + error.GetType().Name + ": " + error.Message); }
                 RefreshCaptionControls();
             };
@@ -571,7 +569,7 @@ namespace CalnoTo.Bridge
             captionStop = Button("Остановить", false); captionStop.Width = 150;
             captionStart.Click += async (sender, args) => {
                 captionStart.Enabled = false; captionsStatus.Text = "Запускаем микрофон и распознавание…";
-                try { await captions.StartAsync(captionMicrophone.SelectedItem as CaptionMicrophone); }
+                try { var microphone = captionMicrophone.SelectedItem as CaptionMicrophone; await captions.StartAsync(microphone == null ? "" : microphone.Key); }
                 catch (Exception error) { captionsStatus.Text = error.Message; captionsStatus.ForeColor = red; Log.Write("Запуск субтитров: " + error.GetType().Name + ": " + error.Message); }
                 RefreshCaptionControls();
             };
@@ -600,9 +598,8 @@ namespace CalnoTo.Bridge
             translationCheck.Width = 275;
             translationCheck.Click += async (sender, args) => {
                 translationCheck.Enabled = false;
-                // As with the microphone check, an error is detected by a phrase in the returned
-                // text rather than by an exception.
-                try { var result = await captions.Translation.TestAsync(); translationStatus.Text = result; translationStatus.ForeColor = result.Contains("Не удалось") ? red : muted; }
+                // The result reaches the status line through Translation.Changed.
+                try { await captions.Translation.CheckAsync(lifetime.Token); }
                 catch (Exception error) { translationStatus.Text = error.Message; translationStatus.ForeColor = red; Log.Write("Проверка перевода: " + error.GetType().Name + ": " + error.Message); }
                 RefreshCaptionControls();
             };
@@ -610,8 +607,8 @@ namespace CalnoTo.Bridge
                 try { Clipboard.SetText(captions.Translation.LastDiagnostic); translationStatus.Text = "Ошибка скопирована. Пришлите этот текст в поддержку. Запись речи в него не входит."; translationStatus.ForeColor = muted; }
                 catch { translationStatus.Text = "Не удалось скопировать ошибку. Она также записана в журнал на вкладке «Настройки»."; }
             };
-            translationInstall.Click += async (sender, args) => { translationInstall.Enabled = false; try { await captions.InstallTranslationAsync(); RefreshCaptionControls(); } catch (Exception error) { translationStatus.Text = error.Message; translationStatus.ForeColor = red; Log.Write("Модуль перевода: " + error.GetType().Name + ": " + error.Message); } RefreshCaptionControls(); };
-            translationGpuInstall.Click += async (sender, args) => { translationGpuInstall.Enabled = false; try { await captions.InstallTranslationGpuAsync(); RefreshCaptionControls(); } catch (Exception error) { translationStatus.Text = error.Message; translationStatus.ForeColor = red; Log.Write("Модуль перевода GPU: " + error.GetType().Name + ": " + error.Message); } RefreshCaptionControls(); };
+            translationInstall.Click += async (sender, args) => { translationInstall.Enabled = false; try { await captions.Translation.InstallAsync(false, lifetime.Token); RefreshCaptionControls(); } catch (Exception error) { translationStatus.Text = error.Message; translationStatus.ForeColor = red; Log.Write("Модуль перевода: " + error.GetType().Name + ": " + error.Message); } RefreshCaptionControls(); };
+            translationGpuInstall.Click += async (sender, args) => { translationGpuInstall.Enabled = false; try { await captions.Translation.InstallAsync(true, lifetime.Token); RefreshCaptionControls(); } catch (Exception error) { translationStatus.Text = error.Message; translationStatus.ForeColor = red; Log.Write("Модуль перевода GPU: " + error.GetType().Name + ": " + error.Message); } RefreshCaptionControls(); };
             // The status text is replaced only when translation is turned off or captions are not
             // running. While captions run, the translation service reports its own state through
             // Translation.Changed.
@@ -710,7 +707,7 @@ namespace CalnoTo.Bridge
             try
             {
                 captionMicrophone.Items.Clear();
-                var devices = await captions.ListMicrophonesAsync();
+                var devices = await captions.GetMicrophonesAsync();
                 foreach (var device in devices)
                 {
                     captionMicrophone.Items.Add(device);
@@ -1053,7 +1050,7 @@ namespace CalnoTo.Bridge
             try
             {
                 bridge.ConfigureObs(obsUrl.Text, obsPassword.Text);
-                ObsStatus status = await bridge.TestObsAsync();
+                ObsStatus status = await bridge.ConnectObsAsync();
                 obsState.Text = status.State == "connected" ? "Подключён" : status.Message;
                 obsState.ForeColor = status.State == "connected" ? green : red;
                 obsMessage.Text = status.State == "connected" ? "OBS " + status.Version + " · сцена «" + status.CurrentScene + "»" : status.Message;
@@ -1099,34 +1096,30 @@ namespace CalnoTo.Bridge
         }
 
         /// <summary>
-        /// Applies one frame on demand. For a camera frame it then shows a cropping preview. A
-        /// missing preview is reported but does not undo the apply.
+        /// Applies one frame on demand. A camera frame first opens the framing dialog on a fresh
+        /// OBS snapshot; its choices are stored in the binding, and Cancel changes nothing.
         /// </summary>
         private async Task ApplySingleFrameAsync(FrameCardContext context)
         {
-            string result;
             try
             {
-                result = await bridge.ApplySingleFrameAsync(context.Frame.Key);
+                if (context.Frame.Camera)
+                {
+                    using (var preview = await bridge.GetCameraPreviewAsync(context.Binding))
+                    using (var form = new CameraPreviewForm(context.Frame, context.Binding, preview))
+                    {
+                        if (form.ShowDialog(this) != DialogResult.OK) return;
+                        context.Binding.CameraFit = form.Fit; context.Binding.CameraZoom = form.Zoom; context.Binding.CameraPanX = form.PanX; context.Binding.CameraPanY = form.PanY; context.Binding.Enabled = form.Follow;
+                        bool previous = rebuildingFrames; rebuildingFrames = true; context.Allow.Checked = form.Follow; rebuildingFrames = previous;
+                        SaveBinding(context);
+                    }
+                }
+                string result = await bridge.ApplyFrameAsync(context.Frame.ActivityId, context.Frame.Id);
+                MessageBox.Show(result, "ZalteTra", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception error)
             {
                 MessageBox.Show(error.Message, "Рамка не преобразована", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-            var preview = bridge.GetCameraPreview(context.Frame.Key);
-            if (preview == null)
-            {
-                MessageBox.Show(result + "\n\nОкно проверки не открылось: кадр ещё не получен. Проверьте разрешение камеры для Bridge и попробуйте ещё раз.", "Поле кадрирования", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-            // The dialog is created in a using block, so the form is disposed after it closes,
-            // together with its controls and the preview image.
-            using (var form = new DisposeForm { Text = "Кадрирование камеры · ZalteTra", Width = Math.Min(1120, preview.Width + 40), Height = Math.Min(880, preview.Height + 125), MinimumSize = new Size(560, 460), StartPosition = FormStartPosition.CenterParent, BackColor = background, ForeColor = text, Font = Font })
-            {
-                var picture = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = field, Image = preview };
-                var status = new Label { Dock = DockStyle.Bottom, Height = 46, Text = result + "\n" + "Перетягивайте изображение мышью, прокручивайте колёсиком для приближения, затем закройте окно.", Padding = new Padding(18, 10, 18, 0), ForeColor = green };
-                form.Controls.Add(picture); form.Controls.Add(status); form.ShowDialog(this);
             }
         }
 
@@ -1191,7 +1184,9 @@ namespace CalnoTo.Bridge
         /// </summary>
         private async void StartInventoryRefresh()
         {
-            await RefreshInventoryAsync(false);
+            inventoryLoading = true;
+            try { await RefreshInventoryAsync(false); }
+            finally { inventoryLoading = false; }
         }
 
         private void RefreshAutoFrameHint()

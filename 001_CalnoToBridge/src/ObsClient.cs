@@ -341,6 +341,44 @@ async Task RemoveCameraHelperAsync(CameraPlacement saved,CancellationToken token
   await socket.SendAsync(new ArraySegment<byte>(bytes),WebSocketMessageType.Text,true,cancellationToken).ConfigureAwait(false);
  }
  /// <summary>
+ /// One request at a time: sends Request (op 6) with a fresh id and reads until the RequestResponse
+ /// (op 7) with that id. A failed request throws with OBS's comment.
+ /// </summary>
+ async Task<Dictionary<string,object>> RequestAsync(string requestType,Dictionary<string,object> requestData,CancellationToken cancellationToken){
+  await requestLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+  try{
+   EnsureConnected();
+   string id=Guid.NewGuid().ToString("N");
+   var request=new Dictionary<string,object>{{ "requestType",requestType },{ "requestId",id }};
+   if(requestData!=null)request["requestData"]=requestData;
+   await SendObjectAsync(new Dictionary<string,object>{{ "op",6 },{ "d",request }},cancellationToken).ConfigureAwait(false);
+   while(true){
+    var message=await ReceiveObjectAsync(cancellationToken).ConfigureAwait(false);
+    if(message.Count==0)throw new InvalidOperationException("OBS закрыл соединение");
+    var data=JsonUtil.Dictionary(message,"d");
+    if(JsonUtil.Long(message,"op",-1)!=7 || JsonUtil.String(data,"requestId","")!=id)continue;
+    var status=JsonUtil.Dictionary(data,"requestStatus");
+    if(!JsonUtil.Bool(status,"result",false))throw new InvalidOperationException(JsonUtil.String(status,"comment","OBS не выполнил запрос "+requestType+" (код "+JsonUtil.Long(status,"code",0)+")"));
+    return JsonUtil.Dictionary(data,"responseData");
+   }
+  }finally{ requestLock.Release(); }
+ }
+ /// <summary>
+ /// Reads one whole text message, across frames. A close from OBS gives an empty dictionary.
+ /// </summary>
+ async Task<Dictionary<string,object>> ReceiveObjectAsync(CancellationToken cancellationToken){
+  var buffer=new byte[16384];
+  using(var message=new MemoryStream()){
+   WebSocketReceiveResult result;
+   do{
+    result=await socket.ReceiveAsync(new ArraySegment<byte>(buffer),cancellationToken).ConfigureAwait(false);
+    if(result.MessageType==WebSocketMessageType.Close)return new Dictionary<string,object>();
+    message.Write(buffer,0,result.Count);
+   }while(!result.EndOfMessage);
+   return json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(message.ToArray())) ?? new Dictionary<string,object>();
+  }
+ }
+ /// <summary>
  /// OBS WebSocket 5 scheme. First secret = base64(SHA-256(password + salt)), then the reply is
  /// base64(SHA-256(secret + challenge)). Both steps use UTF-8 and standard base64.
  /// </summary>

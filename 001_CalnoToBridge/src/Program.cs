@@ -131,6 +131,49 @@ namespace CalnoTo.Bridge
             catch (Exception exception) { MessageBox.Show(exception.Message, "Не удалось открыть ссылку", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
 
+        /// <summary>
+        /// The message to show a user for an exception: wrappers are unwrapped, and a network
+        /// failure is named plainly instead of with the socket's own text.
+        /// </summary>
+        public static string Friendly(Exception error)
+        {
+            while (error is AggregateException && error.InnerException != null) error = error.InnerException;
+            for (Exception item = error; item != null; item = item.InnerException)
+                if (item is HttpRequestException || item is System.Net.WebException || item is System.Net.Sockets.SocketException)
+                    return "Нет связи с сервером. Проверьте интернет и повторите попытку.";
+            return error == null ? "" : error.Message;
+        }
+
+        /// <summary>
+        /// Moves the current folder aside, puts the new one in its place and deletes the old copy.
+        /// If the new folder cannot be moved in, the old one is put back.
+        /// </summary>
+        public static void ReplaceFolder(string target, string backup, string replacement)
+        {
+            bool moved = Directory.Exists(target);
+            if (moved) Directory.Move(target, backup);
+            try { Directory.Move(replacement, target); }
+            catch { if (moved) Directory.Move(backup, target); throw; }
+            if (moved) try { Directory.Delete(backup, true); } catch (Exception error) { Log.Write("Не удалось удалить старую копию модуля: " + error.Message); }
+        }
+
+        /// <summary>
+        /// Deletes version folders in root (named by version, with or without the prefix) other
+        /// than the kept versions.
+        /// </summary>
+        public static void CleanupLegacyFolders(string root, string[] keep, string prefix)
+        {
+            if (!Directory.Exists(root)) return;
+            foreach (string folder in Directory.GetDirectories(root))
+            {
+                string name = Path.GetFileName(folder);
+                if (name.StartsWith(prefix, StringComparison.Ordinal)) name = name.Substring(prefix.Length);
+                System.Version version;
+                if (!System.Version.TryParse(name, out version) || Array.IndexOf(keep, name) >= 0) continue;
+                try { Directory.Delete(folder, true); } catch (Exception error) { Log.Write("Не удалось удалить старую версию модуля: " + error.Message); }
+            }
+        }
+
         private static int SelfTest()
         {
             try
