@@ -1,0 +1,198 @@
+// Stand-in for the studio web service that ZalteTra pairs with and polls. It is not the real
+// service: it keeps everything in memory, runs on 127.0.0.1 only and answers what ApiClient and
+// BridgeService send.
+//
+//   dotnet bin/stubs/StudioService/StudioService.dll --scene scene.json [--code ABC-234] [--port 5080]
+//
+// Studio API (what ZalteTra calls):
+//   POST /api/control/v1/pair            one-time code -> token, streamerKey, device {id, name}
+//   POST /api/control/v1/bridge/poll     Bearer token; long poll (up to --poll-wait seconds) ->
+//                                        cursor, scene (the --scene file, re-read when it changes),
+//                                        commands not yet answered
+//   POST /api/control/v1/bridge/result   a command's result; the command is not delivered again
+//   POST /api/control/v1/bridge/captions caption messages, recorded
+// Control API (for runs and tests):
+//   POST /control/commands  {"actionId":"…","commandId":"…","expiresInSeconds":60} queues a command;
+//                           queuing a commandId that already has a result delivers it again
+//   POST /control/revoke    forgets every token, so the next poll answers 401
+//   GET  /control/state     results, the last poll body, captions, poll count
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var options = Options.Parse(args);
+var state = new StudioState(options);
+var builder = WebApplication.CreateSlimBuilder();
+builder.Logging.ClearProviders();
+builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(System.Net.IPAddress.Loopback, options.Port));
+var app = builder.Build();
+
+app.MapPost("/api/control/v1/pair", async (HttpContext http) =>
+{
+    var body = await ReadAsync(http);
+    string code = (string)body?["code"] ?? "";
+    if (!string.Equals(code, options.Code, StringComparison.Ordinal))
+        return Error(400, "Код не найден или устарел. Создайте новый код в Студии.");
+    return Results.Json(state.Pair((string)body?["name"] ?? "ZalteTra"));
+});
+
+app.MapPost("/api/control/v1/bridge/poll", async (HttpContext http) =>
+{
+    if (!state.Authorized(http)) return Error(401, "Устройство не подключено.");
+    var body = await ReadAsync(http);
+    return Results.Json(await state.PollAsync(body, http.RequestAborted));
+});
+
+app.MapPost("/api/control/v1/bridge/result", async (HttpContext http) =>
+{
+    if (!state.Authorized(http)) return Error(401, "Устройство не подключено.");
+    state.Result(await ReadAsync(http));
+    return Results.Json(new { ok = true });
+});
+
+app.MapPost("/api/control/v1/bridge/captions", async (HttpContext http) =>
+{
+    if (!state.Authorized(http)) return Error(401, "Устройство не подключено.");
+    state.Caption(await ReadAsync(http));
+    return Results.Json(new { accepted = true });
+});
+
+app.MapPost("/control/commands", async (HttpContext http) => Results.Json(state.Queue(await ReadAsync(http))));
+app.MapPost("/control/revoke", () => { state.Revoke(); return Results.Json(new { ok = true }); });
+app.MapGet("/control/state", () => Results.Text(state.Snapshot(), "application/json"));
+
+// Announced once Kestrel listens, so a caller that waits for this line can connect at once.
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("Studio stand-in on http://127.0.0.1:" + options.Port + " (pairing code " + options.Code + ")"));
+app.Run();
+
+static async Task<JsonObject> ReadAsync(HttpContext http)
+{
+    try { return JsonNode.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync()) as JsonObject ?? new JsonObject(); }
+    catch (JsonException) { return new JsonObject(); }
+}
+
+static IResult Error(int status, string message) => Results.Json(new { error = new { message } }, statusCode: status);
+
+sealed class Options
+{
+    public int Port = 5080;
+    public string Code = "ABC-234";
+    public string Scene = "";
+    public double PollWait = 5;
+
+    public static Options Parse(string[] args)
+    {
+        var options = new Options();
+        for (int i = 0; i + 1 < args.Length; i += 2)
+        {
+            switch (args[i])
+            {
+                case "--port": options.Port = int.Parse(args[i + 1]); break;
+                case "--code": options.Code = args[i + 1]; break;
+                case "--scene": options.Scene = Path.GetFullPath(args[i + 1]); break;
+                case "--poll-wait": options.PollWait = double.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture); break;
+                default: throw new ArgumentException("Unknown option " + args[i]);
+            }
+        }
+        return options;
+    }
+}
+
+sealed class StudioState
+{
+    private readonly Options options;
+    private readonly object sync = new();
+    private readonly HashSet<string> tokens = new();
+    private readonly List<JsonObject> pending = new();
+    private readonly JsonArray results = new();
+    private readonly JsonArray captions = new();
+    private readonly HashSet<string> delivered = new();
+    private JsonObject lastPoll = new();
+    private DateTime sceneSent = DateTime.MinValue;
+    private long cursor;
+    private int polls;
+
+    public StudioState(Options options) { this.options = options; }
+
+    public object Pair(string name)
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+        lock (sync) tokens.Add(token);
+        return new { token, streamerKey = "streamer-local", device = new { id = "device-" + token.Substring(0, 8), name } };
+    }
+
+    public bool Authorized(HttpContext http)
+    {
+        string header = http.Request.Headers.Authorization.ToString();
+        lock (sync) return header.StartsWith("Bearer ", StringComparison.Ordinal) && tokens.Contains(header.Substring(7));
+    }
+
+    public void Revoke() { lock (sync) tokens.Clear(); }
+
+    public async Task<JsonObject> PollAsync(JsonObject body, CancellationToken aborted)
+    {
+        var until = DateTime.UtcNow.AddSeconds(options.PollWait);
+        while (true)
+        {
+            DateTime written = File.Exists(options.Scene) ? File.GetLastWriteTimeUtc(options.Scene) : DateTime.MinValue;
+            lock (sync)
+            {
+                // A command not yet delivered, or a changed scene, ends the wait at once; commands
+                // already delivered ride along with each later answer until their result arrives.
+                if (pending.Exists(item => !delivered.Contains((string)item["commandId"])) || written != sceneSent || DateTime.UtcNow >= until || aborted.IsCancellationRequested)
+                {
+                    lastPoll = body;
+                    polls++;
+                    sceneSent = written;
+                    var commands = new JsonArray();
+                    foreach (var command in pending) { commands.Add(command.DeepClone()); delivered.Add((string)command["commandId"]); }
+                    return new JsonObject { ["cursor"] = cursor, ["scene"] = ReadScene(), ["commands"] = commands };
+                }
+            }
+            await Task.Delay(200);
+        }
+    }
+
+    private JsonNode ReadScene()
+    {
+        try { return File.Exists(options.Scene) ? JsonNode.Parse(File.ReadAllText(options.Scene)) : new JsonObject(); }
+        catch (Exception) { return new JsonObject(); }
+    }
+
+    public JsonObject Queue(JsonObject request)
+    {
+        string commandId = (string)request["commandId"] ?? Guid.NewGuid().ToString("N");
+        double expires = request["expiresInSeconds"] is JsonValue value ? value.GetValue<double>() : 120;
+        var command = new JsonObject
+        {
+            ["commandId"] = commandId,
+            ["actionId"] = (string)request["actionId"] ?? "",
+            ["expiresAt"] = DateTime.UtcNow.AddSeconds(expires).ToString("o")
+        };
+        lock (sync)
+        {
+            pending.RemoveAll(item => (string)item["commandId"] == commandId);
+            delivered.Remove(commandId);
+            pending.Add(command);
+            cursor++;
+        }
+        return command;
+    }
+
+    public void Result(JsonObject result)
+    {
+        lock (sync)
+        {
+            string commandId = (string)result["commandId"] ?? "";
+            pending.RemoveAll(item => (string)item["commandId"] == commandId);
+            results.Add(result.DeepClone());
+        }
+    }
+
+    public void Caption(JsonObject caption) { lock (sync) captions.Add(caption.DeepClone()); }
+
+    public string Snapshot()
+    {
+        lock (sync)
+            return new JsonObject { ["polls"] = polls, ["lastPoll"] = lastPoll.DeepClone(), ["results"] = results.DeepClone(), ["captions"] = captions.DeepClone(), ["pending"] = pending.Count }.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+    }
+}
