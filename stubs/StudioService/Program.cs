@@ -39,7 +39,7 @@ app.MapPost("/api/control/v1/bridge/poll", async (HttpContext http) =>
 {
     if (!state.Authorized(http)) return Error(401, "Устройство не подключено.");
     var body = await ReadAsync(http);
-    return Results.Json(await state.PollAsync(body, http.RequestAborted));
+    return Results.Json(await state.PollAsync(http.Request.Headers.Authorization.ToString(), body, http.RequestAborted));
 });
 
 app.MapPost("/api/control/v1/bridge/result", async (HttpContext http) =>
@@ -107,7 +107,7 @@ sealed class StudioState
     private readonly JsonArray captions = new();
     private readonly HashSet<string> delivered = new();
     private JsonObject lastPoll = new();
-    private DateTime sceneSent = DateTime.MinValue;
+    private readonly Dictionary<string, DateTime> sceneSent = new();
     private long cursor;
     private int polls;
 
@@ -128,7 +128,7 @@ sealed class StudioState
 
     public void Revoke() { lock (sync) tokens.Clear(); }
 
-    public async Task<JsonObject> PollAsync(JsonObject body, CancellationToken aborted)
+    public async Task<JsonObject> PollAsync(string device, JsonObject body, CancellationToken aborted)
     {
         var until = DateTime.UtcNow.AddSeconds(options.PollWait);
         while (true)
@@ -138,11 +138,11 @@ sealed class StudioState
             {
                 // A command not yet delivered, or a changed scene, ends the wait at once; commands
                 // already delivered ride along with each later answer until their result arrives.
-                if (pending.Exists(item => !delivered.Contains((string)item["commandId"])) || written != sceneSent || DateTime.UtcNow >= until || aborted.IsCancellationRequested)
+                if (pending.Exists(item => !delivered.Contains((string)item["commandId"])) || !sceneSent.TryGetValue(device, out DateTime sent) || written != sent || DateTime.UtcNow >= until || aborted.IsCancellationRequested)
                 {
                     lastPoll = body;
                     polls++;
-                    sceneSent = written;
+                    sceneSent[device] = written;
                     var commands = new JsonArray();
                     foreach (var command in pending) { commands.Add(command.DeepClone()); delivered.Add((string)command["commandId"]); }
                     return new JsonObject { ["cursor"] = cursor, ["scene"] = ReadScene(), ["commands"] = commands };
