@@ -17,7 +17,9 @@ namespace CalnoTo.Bridge.Tests
     internal sealed class StandIn : IDisposable
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        private readonly Process process;
+        private Process process;
+        private readonly string name;
+        private readonly Func<StandIn, string> arguments;
         public readonly int Port;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "zaltetra-" + Guid.NewGuid().ToString("N"));
 
@@ -28,6 +30,13 @@ namespace CalnoTo.Bridge.Tests
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            this.name = name;
+            this.arguments = arguments;
+            Launch();
+        }
+
+        private void Launch()
+        {
             var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Root, "bin", "stubs", name, name + ".dll") + "\" --port " + Port + " " + arguments(this))
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             process = Process.Start(start);
@@ -42,7 +51,23 @@ namespace CalnoTo.Bridge.Tests
 
         public static StandIn Obs(string password = "")
         {
-            return new StandIn("ObsStudio", self => "--collection \"" + Path.Combine(Root, "stubs", "ObsStudio", "collection.json") + "\" --dump \"" + Path.Combine(self.Folder, "obs.json") + "\"" + (password.Length > 0 ? " --password " + password : ""));
+            return new StandIn("ObsStudio", self =>
+            {
+                string collection = Path.Combine(self.Folder, "collection.json");
+                if (!File.Exists(collection)) File.Copy(Path.Combine(Root, "stubs", "ObsStudio", "collection.json"), collection);
+                return "--collection \"" + collection + "\" --dump \"" + Path.Combine(self.Folder, "obs.json") + "\"" + (password.Length > 0 ? " --password " + password : "");
+            });
+        }
+
+        /// <summary>
+        /// Starts the stand-in again on the same port, with its collection changed by edit.
+        /// </summary>
+        public void Restart(Func<string, string> edit)
+        {
+            try { process.Kill(); process.WaitForExit(5000); } catch { }
+            string collection = Path.Combine(Folder, "collection.json");
+            File.WriteAllText(collection, edit(File.ReadAllText(collection)));
+            Launch();
         }
 
         public string Url { get { return "http://127.0.0.1:" + Port; } }
