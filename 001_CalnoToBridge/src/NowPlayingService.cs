@@ -63,15 +63,14 @@ namespace CalnoTo.Bridge
             else foreach (var item in manager.GetSessions()) if (item.SourceAppUserModelId == chosen) { session = item; break; }
             if (session == null) return Track(false, chosen, "", "", chosen.Length == 0 ? "Сейчас ничего не играет" : "«" + chosen + "» сейчас ничего не играет");
             string app = session.SourceAppUserModelId;
-            if (session.GetPlaybackInfo().PlaybackStatus != GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
-                return Track(false, app, "", "", "«" + app + "» сейчас ничего не играет");
+            bool playing = session.GetPlaybackInfo().PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing;
             var properties = session.TryGetMediaPropertiesAsync().AsTask().GetAwaiter().GetResult();
-            return Track(true, app, properties.Title ?? "", properties.Artist ?? "", "Играет в «" + app + "»");
+            return Track(playing, app, properties.Title ?? "", properties.Artist ?? "", playing ? "Играет в «" + app + "»" : "«" + app + "» на паузе");
         }
 
         private Dictionary<string, object> Off()
         {
-            return Track(false, "", "", "", "Передача трека выключена. Включите её на вкладке «Музыка».");
+            return Track(false, "", "", "", "Передача названия трека выключена");
         }
 
         private Dictionary<string, object> Track(bool playing, string app, string title, string artist, string message)
