@@ -12,8 +12,8 @@ set +e
 HOME="$home" XDG_DATA_HOME="$home/share" MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/Debug/net48/ZalteTra.Tests.dll -parallel none -noshadow "$@" | tee "$home/result.txt"
 code=${PIPESTATUS[0]}
 set -e
-rm -rf "$home/share" "$home/.mono" "$home/.config"
 line=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$home/result.txt" | tail -1)
+rm -rf "$home"
 if [ -n "$line" ]; then
   set -- $(echo "$line" | tr -dc '0-9 ')
   echo "tests: $(($1 - $2 - $3 - $4)) passed, $(($2 + $3)) failed, $4 skipped"

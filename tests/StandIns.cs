@@ -26,13 +26,19 @@ namespace CalnoTo.Bridge.Tests
         private StandIn(string name, Func<StandIn, string> arguments)
         {
             Directory.CreateDirectory(Folder);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             this.name = name;
             this.arguments = arguments;
             Launch();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private void Launch()
@@ -47,6 +53,14 @@ namespace CalnoTo.Bridge.Tests
         public static StandIn Studio(string scene)
         {
             return new StandIn("StudioService", self => { string path = Path.Combine(self.Folder, "scene.json"); File.WriteAllText(path, scene); return "--scene \"" + path + "\" --poll-wait 1"; });
+        }
+
+        /// <summary>
+        /// The studio stand-in serving a release over HTTPS on the given port.
+        /// </summary>
+        public static StandIn Release(string version, string installer, int port, string certificate)
+        {
+            return new StandIn("StudioService", self => "--https-port " + port + " --cert \"" + certificate + "\" --release-version " + version + " --installer \"" + installer + "\"");
         }
 
         public static StandIn Obs(string password = "")

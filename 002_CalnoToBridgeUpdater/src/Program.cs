@@ -21,8 +21,9 @@ namespace CalnoTo.Bridge.Updater {
                 if (!File.Exists(installer) || expectedHash.Length != 64 || Sha256(installer) != expectedHash) return 3;
                 // GetProcessById throws ArgumentException once the process has already exited, so
                 // that case falls through to the install; exit 4 if it is still running after 60
-                // seconds.
-                try { Process app = Process.GetProcessById(appPid); if (!app.WaitForExit(60000)) return 4; } catch (ArgumentException) { }
+                // seconds. HasExited is polled because Mono's WaitForExit returns at once for a
+                // process it did not start.
+                try { Process app = Process.GetProcessById(appPid); Stopwatch waited = Stopwatch.StartNew(); while (!app.HasExited) { if (waited.ElapsedMilliseconds >= 60000) return 4; System.Threading.Thread.Sleep(200); } } catch (ArgumentException) { }
                 ProcessStartInfo setup = new ProcessStartInfo();
                 setup.FileName = installer;
                 setup.Arguments = silent ? "/S /UPDATED=1" : "/UPDATED=1";

@@ -16,6 +16,10 @@
 //                           queuing a commandId that already has a result delivers it again
 //   POST /control/revoke    forgets every token, so the next poll answers 401
 //   GET  /control/state     results, the last poll body, captions, poll count
+// Updates, over HTTPS on --https-port with a self-signed certificate for 127.0.0.1 that it makes
+// once and keeps in --cert (a .pfx, with the certificate beside it as .crt for cert-sync):
+//   GET /downloads/bridge/latest.json                     the --release-version manifest
+//   GET /downloads/bridge/ZalteTra-Setup-x.y.z-installer.exe   the --installer file
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -23,7 +27,11 @@ var options = Options.Parse(args);
 var state = new StudioState(options);
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(System.Net.IPAddress.Loopback, options.Port));
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.Listen(System.Net.IPAddress.Loopback, options.Port);
+    if (options.HttpsPort > 0) kestrel.Listen(System.Net.IPAddress.Loopback, options.HttpsPort, listen => listen.UseHttps(Certificates.Load(options.Certificate)));
+});
 var app = builder.Build();
 
 app.MapPost("/api/control/v1/pair", async (HttpContext http) =>
@@ -56,6 +64,26 @@ app.MapPost("/api/control/v1/bridge/captions", async (HttpContext http) =>
     return Results.Json(new { accepted = true });
 });
 
+app.MapGet("/downloads/bridge/latest.json", (HttpContext http) =>
+{
+    if (options.ReleaseVersion.Length == 0 || !File.Exists(options.Installer)) return Results.NotFound();
+    byte[] installer = File.ReadAllBytes(options.Installer);
+    string baseUrl = "https://" + http.Request.Host + "/";
+    return Results.Json(new
+    {
+        version = options.ReleaseVersion,
+        downloadUrl = baseUrl + "downloads/bridge/" + ReleaseName(options),
+        releaseUrl = baseUrl + "releases/bridge/" + options.ReleaseVersion,
+        sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(installer)),
+        sizeBytes = installer.LongLength,
+        publishedAt = File.GetLastWriteTimeUtc(options.Installer).ToString("o"),
+        releaseNotes = "Исправления и улучшения."
+    });
+});
+
+app.MapGet("/downloads/bridge/{name}", (string name) =>
+    name == ReleaseName(options) && File.Exists(options.Installer) ? Results.File(File.ReadAllBytes(options.Installer), "application/octet-stream") : Results.NotFound());
+
 app.MapPost("/control/commands", async (HttpContext http) => Results.Json(state.Queue(await ReadAsync(http))));
 app.MapPost("/control/revoke", () => { state.Revoke(); return Results.Json(new { ok = true }); });
 app.MapGet("/control/state", () => Results.Text(state.Snapshot(), "application/json"));
@@ -70,6 +98,8 @@ static async Task<JsonObject> ReadAsync(HttpContext http)
     catch (JsonException) { return new JsonObject(); }
 }
 
+static string ReleaseName(Options options) => "ZalteTra-Setup-" + options.ReleaseVersion + "-installer.exe";
+
 static IResult Error(int status, string message) => Results.Json(new { error = new { message } }, statusCode: status);
 
 sealed class Options
@@ -78,6 +108,10 @@ sealed class Options
     public string Code = "ABC-234";
     public string Scene = "";
     public double PollWait = 5;
+    public int HttpsPort;
+    public string Certificate = Path.Combine(AppContext.BaseDirectory, "studio-cert.pfx");
+    public string ReleaseVersion = "";
+    public string Installer = "";
 
     public static Options Parse(string[] args)
     {
@@ -89,6 +123,10 @@ sealed class Options
                 case "--port": options.Port = int.Parse(args[i + 1]); break;
                 case "--code": options.Code = args[i + 1]; break;
                 case "--scene": options.Scene = Path.GetFullPath(args[i + 1]); break;
+                case "--https-port": options.HttpsPort = int.Parse(args[i + 1]); break;
+                case "--cert": options.Certificate = Path.GetFullPath(args[i + 1]); break;
+                case "--release-version": options.ReleaseVersion = args[i + 1]; break;
+                case "--installer": options.Installer = Path.GetFullPath(args[i + 1]); break;
                 case "--poll-wait": options.PollWait = double.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture); break;
                 default: throw new ArgumentException("Unknown option " + args[i]);
             }
@@ -194,5 +232,31 @@ sealed class StudioState
     {
         lock (sync)
             return new JsonObject { ["polls"] = polls, ["lastPoll"] = lastPoll.DeepClone(), ["results"] = results.DeepClone(), ["captions"] = captions.DeepClone(), ["pending"] = pending.Count }.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+    }
+}
+
+static class Certificates
+{
+    /// <summary>
+    /// The certificate kept at path, made on first use: self-signed for 127.0.0.1 and localhost.
+    /// </summary>
+    public static System.Security.Cryptography.X509Certificates.X509Certificate2 Load(string path)
+    {
+        if (!File.Exists(path))
+        {
+            using var key = System.Security.Cryptography.RSA.Create(2048);
+            var request = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=127.0.0.1", key, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+            var names = new System.Security.Cryptography.X509Certificates.SubjectAlternativeNameBuilder();
+            names.AddIpAddress(System.Net.IPAddress.Loopback);
+            names.AddDnsName("localhost");
+            // Mono's TLS checks an address given as a host name against the DNS names.
+            names.AddDnsName("127.0.0.1");
+            request.CertificateExtensions.Add(names.Build());
+            request.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension(true, false, 0, true));
+            using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(3));
+            File.WriteAllBytes(path, made.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, ""));
+            File.WriteAllText(Path.ChangeExtension(path, ".crt"), made.ExportCertificatePem());
+        }
+        return System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(path, "");
     }
 }
