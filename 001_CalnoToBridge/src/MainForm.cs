@@ -221,7 +221,12 @@ namespace CalnoTo.Bridge
             avatarInstallTarget = tracking ? 2 : 1;
             avatarInstallCancellation = new CancellationTokenSource();
             RefreshAvatarModuleButtons();
-            try { await bridge.Avatar.InstallAsync(avatarInstallCancellation.Token, tracking); }
+            try
+            {
+                await bridge.Avatar.InstallAsync(avatarInstallCancellation.Token, tracking);
+                // The label then shows the installed version, as after a restart.
+                (tracking ? avatarTrackingModuleStatus : avatarModuleStatus).Text = "";
+            }
             catch (OperationCanceledException) { SetAvatarStatus("Установка отменена. Уже скачанная версия у вас сохранилась.", false); }
             catch (Exception error)
             {
@@ -238,7 +243,7 @@ namespace CalnoTo.Bridge
                 // The refresh is posted with BeginInvoke rather than called directly, so it runs
                 // after the current continuation has finished. The handle check skips it when the
                 // window was closed during the install.
-                if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { RefreshAvatarModuleButtons(); RefreshAvatarControls(); }));
+                if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { RefreshAvatarModuleButtons(); RefreshAvatarControls(); UpdateAvatarPicture(); }));
             }
         }
 

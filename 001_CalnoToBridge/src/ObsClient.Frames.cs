@@ -159,6 +159,5 @@ internal sealed partial class ObsClient {
   }
   finally{ frameLayoutLock.Release(); }
  }
- public Task<string> ApplyAvatarAsync(bool enabled,string url,string widgetUrl,AppConfig config,CancellationToken cancellationToken){ throw new NotImplementedException("issue 8"); }
 }
 }

@@ -16,6 +16,10 @@
 //                           queuing a commandId that already has a result delivers it again
 //   POST /control/revoke    forgets every token, so the next poll answers 401
 //   GET  /control/state     results, the last poll body, captions, poll count
+// Avatar module:
+//   GET /api/avatar/releases/download  the stand-in module zip (AvatarModule.cs) with the
+//                                      X-Sylania-Version and X-Sylania-SHA256 headers
+//   POST /control/avatar {"hash":"wrong"|"right","entryOutside":false} changes what it serves
 // Updates, over HTTPS on --https-port with a self-signed certificate for 127.0.0.1 that it makes
 // once and keeps in --cert (a .pfx, with the certificate beside it as .crt for cert-sync):
 //   GET /downloads/bridge/latest.json                     the --release-version manifest
@@ -84,6 +88,22 @@ app.MapGet("/downloads/bridge/latest.json", (HttpContext http) =>
 app.MapGet("/downloads/bridge/{name}", (string name) =>
     name == ReleaseName(options) && File.Exists(options.Installer) ? Results.File(File.ReadAllBytes(options.Installer), "application/octet-stream") : Results.NotFound());
 
+app.MapGet("/api/avatar/releases/download", (HttpContext http) =>
+{
+    byte[] module = AvatarModule.Build(Path.Combine(AppContext.BaseDirectory, "avatar"), state.AvatarEntryOutside);
+    http.Response.Headers["X-Sylania-Version"] = AvatarModule.Version;
+    http.Response.Headers["X-Sylania-SHA256"] = state.AvatarWrongHash ? new string('0', 64) : Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(module));
+    return Results.File(module, "application/zip");
+});
+
+app.MapPost("/control/avatar", async (HttpContext http) =>
+{
+    var body = await ReadAsync(http);
+    state.AvatarWrongHash = (string)body["hash"] == "wrong";
+    state.AvatarEntryOutside = body["entryOutside"] is JsonValue outside && outside.GetValue<bool>();
+    return Results.Json(new { ok = true });
+});
+
 app.MapPost("/control/commands", async (HttpContext http) => Results.Json(state.Queue(await ReadAsync(http))));
 app.MapPost("/control/revoke", () => { state.Revoke(); return Results.Json(new { ok = true }); });
 app.MapGet("/control/state", () => Results.Text(state.Snapshot(), "application/json"));
@@ -148,6 +168,7 @@ sealed class StudioState
     private readonly Dictionary<string, DateTime> sceneSent = new();
     private long cursor;
     private int polls;
+    public volatile bool AvatarWrongHash, AvatarEntryOutside;
 
     public StudioState(Options options) { this.options = options; }
 
