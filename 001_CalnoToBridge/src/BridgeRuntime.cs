@@ -1,5 +1,3 @@
-using System;
-
 namespace CalnoTo.Bridge
 {
     /// <summary>
@@ -10,7 +8,7 @@ namespace CalnoTo.Bridge
     {
         public const string Version = "0.61.0";
         public const string CaptionsUrl = "/downloads/bridge/captions-0.61.0.zip";
-        public static long CaptionsSizeBytes { get { throw new NotImplementedException("issue 6"); } }
-        public static string CaptionsSha256 { get { throw new NotImplementedException("issue 6"); } }
+        public const long CaptionsSizeBytes = 5835;
+        public const string CaptionsSha256 = "07dd2a8d4ec1b62e09dcaacfcdb128ea386c3693cfecf6c5b09522cadbc1886b";
     }
 }

@@ -16,6 +16,9 @@
 //                           queuing a commandId that already has a result delivers it again
 //   POST /control/revoke    forgets every token, so the next poll answers 401
 //   GET  /control/state     results, the last poll body, captions, poll count
+// Captions module:
+//   GET /downloads/bridge/captions-0.61.0.zip  stubs/Captions/captions-0.61.0.zip, with ranges
+//   POST /control/captions {"module":"corrupt"|"short"|"good"} changes what it serves
 // Avatar module:
 //   GET /api/avatar/releases/download  the stand-in module zip (AvatarModule.cs) with the
 //                                      X-Sylania-Version and X-Sylania-SHA256 headers
@@ -87,6 +90,20 @@ app.MapGet("/downloads/bridge/latest.json", (HttpContext http) =>
 
 app.MapGet("/downloads/bridge/{name}", (string name) =>
     name == ReleaseName(options) && File.Exists(options.Installer) ? Results.File(File.ReadAllBytes(options.Installer), "application/octet-stream") : Results.NotFound());
+
+app.MapGet("/downloads/bridge/captions-0.61.0.zip", () =>
+{
+    byte[] module = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "captions-0.61.0.zip"));
+    if (state.CaptionsModule == "corrupt") module[module.Length / 2] ^= 0xff;
+    if (state.CaptionsModule == "short") module = module[..^100];
+    return Results.File(module, "application/zip", enableRangeProcessing: true);
+});
+
+app.MapPost("/control/captions", async (HttpContext http) =>
+{
+    state.CaptionsModule = (string)(await ReadAsync(http))["module"] ?? "good";
+    return Results.Json(new { ok = true });
+});
 
 app.MapGet("/api/avatar/releases/download", (HttpContext http) =>
 {
@@ -169,6 +186,7 @@ sealed class StudioState
     private long cursor;
     private int polls;
     public volatile bool AvatarWrongHash, AvatarEntryOutside;
+    public volatile string CaptionsModule = "good";
 
     public StudioState(Options options) { this.options = options; }
 
