@@ -344,6 +344,7 @@ namespace CalnoTo.Bridge
             {
                 if (Busy) throw new InvalidOperationException("Аватар уже занят.");
                 checking = true;
+                checkGeneration++;
                 sessionStop = CancellationTokenSource.CreateLinkedTokenSource(token);
                 token = sessionStop.Token;
             }

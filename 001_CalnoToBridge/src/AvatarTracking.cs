@@ -228,6 +228,11 @@ namespace CalnoTo.Bridge
                 // first frame already arrived, TrySetException does nothing. Otherwise waiters
                 // fail instead of hanging.
                 ready.TrySetException(new InvalidOperationException("Камера закрылась до первого изображения."));
+                // A worker that ended by itself (error, stall, crash) rather than through
+                // StopAsync ends a live session, and the owner is told.
+                bool lost;
+                lock (gate) { lost = process == current; if (lost) { process = null; state = null; if (monitor != null) { monitor.Cancel(); monitor.Dispose(); monitor = null; } } }
+                if (lost && !showPreview && Failed != null) Failed();
                 Refresh();
             });
             try

@@ -8,7 +8,7 @@ namespace CalnoTo.Bridge
     {
         public const string Version = "0.61.0";
         public const string CaptionsUrl = "/downloads/bridge/captions-0.61.0.zip";
-        public const long CaptionsSizeBytes = 5835;
-        public const string CaptionsSha256 = "07dd2a8d4ec1b62e09dcaacfcdb128ea386c3693cfecf6c5b09522cadbc1886b";
+        public const long CaptionsSizeBytes = 6475;
+        public const string CaptionsSha256 = "b16d8483b7ed05501fe0938e9959ba589972739f7f29ff0ffb654bfc873272cf";
     }
 }
