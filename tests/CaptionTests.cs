@@ -47,7 +47,6 @@ namespace CalnoTo.Bridge.Tests
                 Assert.Equal("Модуль субтитров повреждён. Скачайте установщик заново.", Assert.Throws<AggregateException>(() => captions.InstallAsync(CancellationToken.None).Wait()).InnerException.Message);
                 Assert.False(captions.Installed);
                 Assert.True(Directory.Exists(old));
-                File.Delete(Path.Combine(root, "captions.zip.part"));
 
                 // A download cut short is kept and resumed from where it stopped.
                 studio.Control("/control/captions", "{\"module\":\"short\"}");

@@ -81,7 +81,7 @@ namespace CalnoTo.Bridge {
                 if (!File.Exists(finalZip)) {
                     await api.DownloadFileAsync(BridgeRuntime.CaptionsUrl, partialZip, BridgeRuntime.CaptionsSizeBytes, BridgeRuntime.Version, config.DeviceId, (have, total) => Notify("Скачиваем компоненты субтитров: " + AppInfo.Megabytes(have) + " / " + AppInfo.Megabytes(total)), token).ConfigureAwait(false);
                     if (new FileInfo(partialZip).Length != BridgeRuntime.CaptionsSizeBytes) throw new InvalidOperationException("Загрузка модуля субтитров не завершилась.");
-                    if (!string.Equals(FileSha256(partialZip), BridgeRuntime.CaptionsSha256, StringComparison.Ordinal)) throw new InvalidOperationException("Модуль субтитров повреждён. Скачайте установщик заново.");
+                    if (!string.Equals(FileSha256(partialZip), BridgeRuntime.CaptionsSha256, StringComparison.Ordinal)) { File.Delete(partialZip); throw new InvalidOperationException("Модуль субтитров повреждён. Скачайте установщик заново."); }
                     // Only a partial file that passes both checks becomes the final zip, so a
                     // final zip that exists here was verified in this run or passed the checks at
                     // line 64.
