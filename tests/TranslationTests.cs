@@ -83,6 +83,16 @@ namespace CalnoTo.Bridge.Tests
             Assert.Equal("error: " + TranslationService.FailureMessage("VC_RUNTIME_MISSING"), Last());
             Assert.Equal("VC_RUNTIME_MISSING", captions.Translation.LastErrorCode);
             Assert.Contains("Stage: load", captions.Translation.LastDiagnostic);
+
+            // In a captions run, a phrase after the worker's error keeps that error shown and copied.
+            config.TranslationEnabled = true;
+            captions.Translation.Start("session");
+            StandIn.Until(() => captions.Translation.LastErrorCode == "VC_RUNTIME_MISSING", "the worker's error");
+            Thread.Sleep(500);
+            captions.Translation.Enqueue("phrase-1", "Привет");
+            Assert.Equal("VC_RUNTIME_MISSING", captions.Translation.LastErrorCode);
+            Assert.Contains("Stage: load", captions.Translation.LastDiagnostic);
+            Assert.Equal("error: " + TranslationService.FailureMessage("VC_RUNTIME_MISSING"), Last());
         }
     }
 }

@@ -218,6 +218,9 @@ namespace CalnoTo.Bridge
                     else if (kind == "translation") { var segments = new List<object>(); foreach (object segment in JsonUtil.Array(data, "segments")) segments.Add(segment); Action<string, string, string, object[]> h = Translated; if (h != null) h(session, JsonUtil.String(data, "phraseId", ""), JsonUtil.String(data, "text", ""), segments.ToArray()); }
                     else if (kind == "error")
                     {
+                        // A worker that reported its error is no longer the current one, so later
+                        // phrases are dropped instead of overwriting the error with a write failure.
+                        lock (gate) if (worker == current) worker = null;
                         // After ready, an error without an exception name is tagged "error" so the
                         // diagnostic shows it happened mid-session rather than during startup.
                         if (ready) { data = data ?? new Dictionary<string, object>(); if (!data.ContainsKey("exception")) data["exception"] = kind; }
