@@ -82,7 +82,7 @@ namespace CalnoTo.Bridge.Tests
                     bridge.PairAsync("ABC-234").Wait();
                     bridge.Start();
                     Func<List<string>> items = () => ((object[])((Dictionary<string, object>)((object[])obs.ObsState()["scenes"])[0])["items"]).Cast<Dictionary<string, object>>().Select(item => (string)item["source"]).ToList();
-                    StandIn.Until(() => items().Contains("ФИ · Аватар"), "the avatar source");
+                    StandIn.Until(() => items().Contains("ФИ · Аватар") && items().Last() == "Оверлей ФИ", "the avatar source under the overlay");
                     Assert.Equal(new[] { "Игра", "Вебкамера", "Мой браузер", "ФИ · Аватар", "Оверлей ФИ" }, items());
                     var placement = config.AvatarPlacements.Single();
                     Assert.Equal("Оверлей ФИ", placement.WidgetSource);
