@@ -113,6 +113,16 @@ namespace CalnoTo.Bridge.Tests
                 Assert.Equal(0, run(int.MaxValue, false));
                 Assert.Equal(new[] { "/S /UPDATED=1", "/UPDATED=1" }, File.ReadAllLines(log));
 
+                // While the updater waits for the app, the checked installer can't be replaced.
+                using (var app = Process.Start(new ProcessStartInfo("sleep", "3") { UseShellExecute = false }))
+                {
+                    var waiting = System.Threading.Tasks.Task.Run(() => run(app.Id, true));
+                    System.Threading.Thread.Sleep(1000);
+                    byte[] other = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalteTra.Updater.exe"));
+                    Assert.Throws<IOException>(() => { using (var replacing = File.OpenWrite(installer)) replacing.Write(other, 0, other.Length); });
+                    Assert.Equal(0, waiting.Result);
+                }
+
                 Environment.SetEnvironmentVariable("ZALTETRA_INSTALLER_EXIT", "1");
                 Assert.Equal(5, run(int.MaxValue, true));
                 Environment.SetEnvironmentVariable("ZALTETRA_INSTALLER_EXIT", null);
@@ -121,7 +131,7 @@ namespace CalnoTo.Bridge.Tests
                     Assert.Equal(4, run(app.Id, true));
                     app.Kill();
                 }
-                Assert.Equal(3, File.ReadAllLines(log).Length);
+                Assert.Equal(4, File.ReadAllLines(log).Length);
             }
             finally { Environment.SetEnvironmentVariable("ZALTETRA_INSTALLER_LOG", null); Environment.SetEnvironmentVariable("ZALTETRA_INSTALLER_EXIT", null); }
         }
