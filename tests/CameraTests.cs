@@ -74,6 +74,38 @@ namespace CalnoTo.Bridge.Tests
         }
 
         [Fact]
+        public void CameraCheckEndsAMinuteAfterItsOwnStart()
+        {
+            var messages = new List<string>();
+            avatar.Changed += (message, error) => { lock (messages) messages.Add(message); };
+            var first = System.Diagnostics.Stopwatch.StartNew();
+            avatar.StartCameraAsync("Микрофон стенда (WAV)", false, true, CancellationToken.None).Wait();
+            Assert.Equal(AvatarTracking.CameraUsage.Check, avatar.Tracking.Usage);
+            avatar.StopAsync().Wait();
+            Thread.Sleep(5000);
+            avatar.StartCameraAsync("Микрофон стенда (WAV)", false, true, CancellationToken.None).Wait();
+            // The first check's minute passes; the second check goes on until its own.
+            Thread.Sleep(Math.Max(0, 62000 - (int)first.ElapsedMilliseconds));
+            Assert.True(avatar.Checking);
+            StandIn.Until(() => !avatar.Checking, "the second check's minute", 10);
+            lock (messages) Assert.Equal("Проверка камеры остановлена.", messages.Last());
+            Assert.Equal(AvatarTracking.CameraUsage.None, avatar.Tracking.Usage);
+        }
+
+        [Fact]
+        public void StartDuringTheCameraCheckKeepsTheCamera()
+        {
+            // «Начать» is pressed as the check's first picture arrives.
+            int once = 0;
+            avatar.Tracking.Preview += image => { if (Interlocked.Exchange(ref once, 1) == 0) avatar.StartAsync("Микрофон стенда (WAV)").Wait(); };
+            avatar.StartCameraAsync("Микрофон стенда (WAV)", false, true, CancellationToken.None).Wait();
+            Assert.True(avatar.Running);
+            Assert.Equal(AvatarTracking.CameraUsage.Avatar, avatar.Tracking.Usage);
+            StandIn.Until(() => State()["tracking"] != null, "motion in the state");
+            lock (errors) Assert.Empty(errors);
+        }
+
+        [Fact]
         public void StalledCameraIsStoppedAndTheSessionEnds()
         {
             File.WriteAllLines(input, new[] { "{\"face\":{\"head\":[0.1,0.2,0.3]}}", "{\"stall\":true}" });

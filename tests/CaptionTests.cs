@@ -59,6 +59,18 @@ namespace CalnoTo.Bridge.Tests
                 Assert.False(File.Exists(Path.Combine(root, "captions.zip")));
                 Assert.Equal(new[] { "stand-in:phrases", "stand-in:phrases:compat" }, captions.GetMicrophonesAsync().Result.Select(mic => mic.Key));
             }
+
+            // A window opened with the module installed lists its microphones by itself.
+            using (var bridge = new BridgeService(config))
+            using (var updates = new UpdateService(config))
+            using (var form = new MainForm(bridge, updates))
+            {
+                form.Show();
+                var microphones = (System.Windows.Forms.ComboBox)typeof(MainForm).GetField("captionMicrophone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form);
+                StandIn.Until(() => { System.Windows.Forms.Application.DoEvents(); return microphones.Items.Count == 2; }, "the microphone list");
+                form.AllowClose = true;
+                form.Close();
+            }
         }
 
         [Fact]

@@ -122,6 +122,28 @@ namespace CalnoTo.Bridge.Tests
         }
 
         [Fact]
+        public void FrameCardsOfAnOldLayoutAreReleased()
+        {
+            using (var updates = new UpdateService(bridge.Config))
+            using (var form = new MainForm(bridge, updates))
+            {
+                form.Show();
+                var cards = (System.Windows.Forms.FlowLayoutPanel)typeof(MainForm).GetField("frameCards", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form);
+                string scene = Path.Combine(studio.Folder, "scene.json");
+                Func<bool> pump = () => { System.Windows.Forms.Application.DoEvents(); return true; };
+                File.WriteAllText(scene, File.ReadAllText(scene).Replace("\"revision\": \"r1\"", "\"revision\": \"r2\""));
+                StandIn.Until(() => pump() && cards.Controls.Count == 3, "a heading and two cards");
+                // The next layout rebuilds the cards, and the old ones are released.
+                var first = cards.Controls.Cast<System.Windows.Forms.Control>().ToList();
+                File.WriteAllText(scene, File.ReadAllText(scene).Replace("\"revision\": \"r2\"", "\"revision\": \"r3\""));
+                StandIn.Until(() => pump() && !cards.Controls.Contains(first[0]), "the cards of the next layout");
+                Assert.All(first, card => Assert.True(card.IsDisposed));
+                form.AllowClose = true;
+                form.Close();
+            }
+        }
+
+        [Fact]
         public void DeletedSourceIsReportedNotRecreated()
         {
             Bind("game", "Игра", false);

@@ -79,6 +79,10 @@ namespace CalnoTo.Bridge.Tests
         {
             captions.Translation.InstallAsync(false, CancellationToken.None).Wait();
             Environment.SetEnvironmentVariable("ZALTETRA_TRANSLATION_ERROR", "VC_RUNTIME_MISSING");
+            // An install whose self-test fails shows the same message, and the installed module stays.
+            captions.Translation.InstallAsync(false, CancellationToken.None).Wait();
+            Assert.Equal("error: " + TranslationService.FailureMessage("VC_RUNTIME_MISSING"), Last());
+            Assert.True(captions.Translation.Installed);
             captions.Translation.CheckAsync(CancellationToken.None).Wait();
             Assert.Equal("error: " + TranslationService.FailureMessage("VC_RUNTIME_MISSING"), Last());
             Assert.Equal("VC_RUNTIME_MISSING", captions.Translation.LastErrorCode);

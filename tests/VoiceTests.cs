@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CalnoTo.Bridge.Tests
@@ -67,6 +68,14 @@ namespace CalnoTo.Bridge.Tests
             avatar.CheckAsync(Device, CancellationToken.None).Wait();
             Assert.Equal("Сигнал слишком тихий. Проверьте микрофон или выберите «Тихий голос».", Last());
             Assert.Equal("Выберите микрофон.", Assert.Throws<AggregateException>(() => avatar.CheckAsync("", CancellationToken.None).Wait()).InnerException.Message);
+
+            // A stop that meets a check ending by itself still leaves the avatar idle.
+            var cancel = new CancellationTokenSource();
+            Task check = avatar.CheckAsync(Device, cancel.Token);
+            int once = 0;
+            avatar.ControlsChanged += () => { if (Interlocked.Exchange(ref once, 1) == 0) { cancel.Cancel(); try { check.Wait(); } catch (AggregateException) { } } };
+            avatar.StopAsync().Wait();
+            Assert.False(avatar.Busy);
         }
 
         [Fact]
@@ -85,6 +94,15 @@ namespace CalnoTo.Bridge.Tests
             avatar.StopAsync().Wait();
             Assert.False(avatar.Running);
             Assert.Equal("", avatar.Url);
+
+            // A session started during a check keeps its microphone when the check ends.
+            Record(20, 12000, 10);
+            Task check = avatar.CheckAsync(Device, CancellationToken.None);
+            avatar.StartAsync(Device).Wait();
+            check.Wait();
+            Assert.True(avatar.Running);
+            StandIn.Until(() => Convert.ToDouble(state()["level"]) > 0, "the voice after the check", 5);
+            avatar.StopAsync().Wait();
         }
 
         [Fact]

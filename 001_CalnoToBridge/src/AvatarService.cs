@@ -141,12 +141,15 @@ namespace CalnoTo.Bridge
                     temp = Path.Combine(root, ".install-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(root);
                 HttpClient client = AppHttp.Client();
-                HttpResponseMessage response = await client.GetAsync(
+                byte[] bytes; string expected;
+                using (HttpResponseMessage response = await client.GetAsync(
                     config.ServiceBaseUrl + "/api/avatar/releases/download?v=" + DateTime.Now.Ticks, HttpCompletionOption.ResponseHeadersRead, token)
-                    .ConfigureAwait(false);
-                string ver = AppDownload.VersionFromHeaders(response); AppDownload.AssertVersion(ver);
-                byte[] bytes = await response.Content.ReadAsByteArrayAsync();
-                string expected = AppDownload.HeaderValue(response, "X-Sylania-SHA256");
+                    .ConfigureAwait(false))
+                {
+                    string ver = AppDownload.VersionFromHeaders(response); AppDownload.AssertVersion(ver);
+                    bytes = await response.Content.ReadAsByteArrayAsync();
+                    expected = AppDownload.HeaderValue(response, "X-Sylania-SHA256");
+                }
                 // The hash comparison ignores case, so upper- and lower-case hex from the header
                 // both match.
                 if (!string.Equals(AppDownload.Sha256(bytes), expected, StringComparison.OrdinalIgnoreCase))
@@ -319,7 +322,10 @@ namespace CalnoTo.Bridge
             }
             finally
             {
-                await microphone.StopAsync().ConfigureAwait(false);
+                // A start during the check has taken the microphone over, so it stays on.
+                bool started;
+                lock (sync) started = active || starting;
+                if (!started) await microphone.StopAsync().ConfigureAwait(false);
                 lock (sync)
                 {
                     checking = false; level = 0;
@@ -363,6 +369,9 @@ namespace CalnoTo.Bridge
             }
             catch (Exception error)
             {
+                // A start during the check has taken the camera over: the check just ends, and the
+                // session keeps the camera.
+                lock (sync) if (active || starting) return;
                 try { await Tracking.StopAsync().ConfigureAwait(false); } catch { }
                 Tracking.SetPreview(false);
                 lock (sync) { checking = false; sessionStop = null; }
@@ -410,8 +419,8 @@ namespace CalnoTo.Bridge
             }
             Refresh();
             // Cancelling first ends any pending start wait or check delay before the devices are
-            // released.
-            if (session != null) session.Cancel();
+            // released. A check that ended meanwhile has already disposed its source.
+            if (session != null) try { session.Cancel(); } catch (ObjectDisposedException) { }
             try
             {
                 microphone.Stop();

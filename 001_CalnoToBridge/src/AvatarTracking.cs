@@ -113,12 +113,14 @@ namespace CalnoTo.Bridge
                     }
                 });
                 var watch = Task.Run(() => p.WaitForExit());
-                // Probe gives the worker 60 s to exit. On timeout it is killed and its exit
-                // awaited before throwing, so the finally block disposes an exited process.
+                // Probe gives the worker 60 s to exit. On timeout or cancellation it is killed and
+                // its exit awaited before throwing, so the finally block disposes an exited
+                // process.
                 if (await Task.WhenAny(watch, Task.Delay(60000, token)).ConfigureAwait(false) != watch)
                 {
                     try { p.Kill(); } catch { }
                     await watch.ConfigureAwait(false);
+                    token.ThrowIfCancellationRequested();
                     throw new InvalidOperationException("Модуль камеры не ответил вовремя.");
                 }
                 // The output is drained only after exit, so a result line written just before exit
@@ -142,7 +144,8 @@ namespace CalnoTo.Bridge
                 {
                     await VerifyAsync(path, token).ConfigureAwait(false);
                 }
-                catch { if (Directory.Exists(path)) { var old = path + "-old-" + DateTime.UtcNow.Ticks; Directory.Move(path, old); Directory.Delete(old, true); } throw; }
+                // A cancelled check says nothing about the module, so it is kept.
+                catch (Exception error) when (!(error is OperationCanceledException)) { if (Directory.Exists(path)) { var old = path + "-old-" + DateTime.UtcNow.Ticks; Directory.Move(path, old); Directory.Delete(old, true); } throw; }
             }
             finally { lock (gate) installing = false; }
         }
@@ -186,7 +189,7 @@ namespace CalnoTo.Bridge
             // lastFrame starts at the spawn time, so the 9 s stall timer counts from the start.
             lock (gate) { process = current; usage = showPreview ? CameraUsage.Check : CameraUsage.Avatar; state = null; lastFrame = DateTime.UtcNow; monitor = new CancellationTokenSource(); }
             try { ProcessJson.WriteLine(current, new Dictionary<string, object> { { "cameraKey", cameraKey }, { "hands", hands }, { "body", body }, { "preview", showPreview } }); }
-            catch (Exception e) { await StopAsync().ConfigureAwait(false); throw e; }
+            catch (Exception e) { await StopAsync(current).ConfigureAwait(false); throw e; }
             reader = Task.Run(async delegate
             {
                 var serializer = new JavaScriptSerializer { MaxJsonLength = 262144 };
@@ -225,9 +228,10 @@ namespace CalnoTo.Bridge
                     }
                 }
                 // This runs on every exit from the loop: end of stream, error or kill. If the
-                // first frame already arrived, TrySetException does nothing. Otherwise waiters
-                // fail instead of hanging.
+                // first frame or preview already arrived, TrySetException does nothing. Otherwise
+                // waiters fail instead of hanging.
                 ready.TrySetException(new InvalidOperationException("Камера закрылась до первого изображения."));
+                opened.TrySetException(new InvalidOperationException("Камера закрылась до первого изображения."));
                 // A worker that ended by itself (error, stall, crash) rather than through
                 // StopAsync ends a live session, and the owner is told.
                 bool lost;
@@ -285,7 +289,7 @@ namespace CalnoTo.Bridge
                     catch (OperationCanceledException) { }
                 });
             }
-            catch (Exception e) { await StopAsync().ConfigureAwait(false); throw e; }
+            catch (Exception e) { await StopAsync(current).ConfigureAwait(false); throw e; }
         }
         /// <summary>
         /// A live session with the saved camera, hands and body.
@@ -389,13 +393,17 @@ namespace CalnoTo.Bridge
             lock (gate) if (process != null) { try { ProcessJson.WriteLine(process, data); } catch { } }
         }
         private static void Kill(Process p) { try { if (!p.HasExited) p.Kill(); } catch { } }
-        public async Task StopAsync()
+        /// <summary>
+        /// With an owner, only that worker is stopped: a failed start must not stop the worker of
+        /// a newer start that has replaced it.
+        /// </summary>
+        public async Task StopAsync(Process owner = null)
         {
             Process p; Task r;
             // The process is detached under the lock before it is told to stop. From then on
             // Snapshot, Command and the stall monitor all see no process, even though the worker
             // and its reader may still be running.
-            lock (gate) { p = process; process = null; state = null; r = reader; if (monitor != null) { monitor.Cancel(); monitor.Dispose(); monitor = null; } }
+            lock (gate) { if (owner != null && process != owner) return; p = process; process = null; state = null; r = reader; if (monitor != null) { monitor.Cancel(); monitor.Dispose(); monitor = null; } }
             if (p != null)
             {
                 try { ProcessJson.WriteLine(p, new Dictionary<string, object> { { "command", "stop" } }); } catch { }

@@ -30,6 +30,7 @@ namespace CalnoTo.Bridge
         private bool hasSceneSnapshot;
         private string lastSceneRevision = "";
         private string lastAutoRevision = "";
+        private int frameSettingsVersion;
         private long cursor;
         private bool autoSyncInFlight;
         private DateTime nextObsAttempt = DateTime.MinValue;
@@ -113,6 +114,7 @@ namespace CalnoTo.Bridge
         public void FrameSettingsChanged()
         {
             lastAutoRevision = "";
+            Interlocked.Increment(ref frameSettingsVersion);
         }
 
         public async Task PairAsync(string code)
@@ -380,6 +382,7 @@ namespace CalnoTo.Bridge
             })) && newRevision != lastAutoRevision && !autoSyncInFlight)
             {
                 autoSyncInFlight = true;
+                int settingsVersion = frameSettingsVersion;
                 // Runs off the poll loop, so a slow OBS apply does not delay polling or command
                 // handling.
                 Task.Run(async delegate ()
@@ -393,8 +396,9 @@ namespace CalnoTo.Bridge
                         });
                         string message = await obs.ApplyFrameLayoutAsync(targets, config, stop.Token).ConfigureAwait(false);
                         // The revision is recorded only on success, so a failed sync is retried on
-                        // the next poll with the same revision.
-                        lastAutoRevision = newRevision;
+                        // the next poll with the same revision. Frame settings changed meanwhile are
+                        // applied on the next poll too.
+                        if (settingsVersion == frameSettingsVersion) lastAutoRevision = newRevision;
                         Notify(message, false);
                     }
                     catch (Exception ex)

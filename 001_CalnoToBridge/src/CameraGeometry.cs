@@ -69,8 +69,9 @@ internal static class CameraGeometry {
   var temp=file+"."+Guid.NewGuid().ToString("N")+".tmp";
   // Supersampling makes shapes (especially circles/ovals) clean in OBS.
   using(var ss=new Bitmap(width*2,height*2,System.Drawing.Imaging.PixelFormat.Format32bppArgb)) using(var graphics=Graphics.FromImage(ss)) using(var path=Shape(shape,width*2,height*2,radius)) { graphics.Clear(Color.Transparent); graphics.SmoothingMode=SmoothingMode.AntiAlias; graphics.FillPath(Brushes.White,path); using(var bitmap=new Bitmap(width,height,System.Drawing.Imaging.PixelFormat.Format32bppArgb)) using(var scaled=Graphics.FromImage(bitmap)) { scaled.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; scaled.DrawImage(ss,0,0,width,height); bitmap.Save(temp,System.Drawing.Imaging.ImageFormat.Png); } }
-  // File.Move throws if another writer created the target in between.
-  File.Move(temp,file); // make the final PNG write atomic
+  // File.Move throws if another writer created the target in between; that writer's file is the
+  // same mask, so it is used and this copy dropped.
+  try { File.Move(temp,file); } catch(IOException) { File.Delete(temp); if(!File.Exists(file)) throw; } // make the final PNG write atomic
   return file;
  }
 }

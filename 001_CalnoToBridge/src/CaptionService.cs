@@ -139,7 +139,7 @@ namespace CalnoTo.Bridge {
             return null;
         }
         private static string FileSha256(string path) {
-            HashAlgorithm h = SHA256.Create();
+            using (HashAlgorithm h = SHA256.Create())
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024)) return BitConverter.ToString(h.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
         private Process StartWorker(string root, string arguments) {
@@ -167,7 +167,7 @@ namespace CalnoTo.Bridge {
                 // error.
                 if (await Task.WhenAny(reader, Task.Delay(60000, token)).ConfigureAwait(false) != reader) throw new TimeoutException("Проверка компонентов субтитров заняла слишком много времени.");
                 await reader.ConfigureAwait(false);
-            } finally { if (process.HasExited) process.Close(); else try { process.Kill(); } catch { } }
+            } finally { if (process.HasExited) process.Close(); else try { process.Kill(); process.WaitForExit(1000); process.Close(); } catch { } }
             if (!ok) throw new InvalidOperationException("Модуль субтитров не прошёл проверку.");
         }
         public async Task<List<CaptionMicrophone>> GetMicrophonesAsync() {
@@ -181,7 +181,7 @@ namespace CalnoTo.Bridge {
                 // seconds the call fails and the worker is killed.
                 if (await Task.WhenAny(reader, Task.Delay(30000)).ConfigureAwait(false) != reader) throw new TimeoutException("Список микрофонов не получен.");
                 await reader.ConfigureAwait(false);
-            } finally { if (process.HasExited) process.Close(); else try { process.Kill(); } catch { } }
+            } finally { if (process.HasExited) process.Close(); else try { process.Kill(); process.WaitForExit(1000); process.Close(); } catch { } }
             return result;
         }
 
@@ -190,8 +190,9 @@ namespace CalnoTo.Bridge {
             // StopAsync.
             Dictionary<string, object> body = new Dictionary<string, object> { { "action", action }, { "text", text }, { "phrase_id", phraseId }, { "session_id", boundSession ?? sessionId }, { "sequence", sequence }, { "segments", segments ?? new object[0] }, { "translation_enabled", config.TranslationEnabled }, { "target_language", config.TranslationLanguage } };
             // The sequence is increased only after a successful post, so a failed request resends
-            // the same number.
-            using (CancellationTokenSource request = new CancellationTokenSource(TimeSpan.FromMinutes(2))) { Dictionary<string, object> result = await api.SendCaptionsAsync(body, request.Token).ConfigureAwait(false); ++sequence; return result; }
+            // the same number. Heartbeat, text and translation posts run at once, so the increase
+            // is atomic.
+            using (CancellationTokenSource request = new CancellationTokenSource(TimeSpan.FromMinutes(2))) { Dictionary<string, object> result = await api.SendCaptionsAsync(body, request.Token).ConfigureAwait(false); Interlocked.Increment(ref sequence); return result; }
         }
         public async Task CheckMicrophoneAsync(string microphone) {
             // Returns quietly while any capture, install, start or stop is in progress.
@@ -273,7 +274,7 @@ namespace CalnoTo.Bridge {
                     } catch (Exception error) { if (!token.IsCancellationRequested) { await StopAsync().ConfigureAwait(false); Notify(error.Message, true); } }
                 });
             } catch (Exception) { if (capture != null) capture.Cancel(); Translation.Stop(); Process process = worker; worker = null; sessionId = "";
-                if (process != null) { if (process.HasExited) process.Close(); else try { process.Kill(); } catch { } }
+                if (process != null) { if (process.HasExited) process.Close(); else try { process.Kill(); process.WaitForExit(1000); process.Close(); } catch { } }
                 starting = false; NotifyRunning(); throw;
             }
         }
@@ -291,9 +292,10 @@ namespace CalnoTo.Bridge {
             // and be dropped.
             stopping = true; sessionId = ""; Translation.Stop(); if (capture != null) capture.Cancel();
             Process process = worker; worker = null;
-            // The worker gets a shutdown request and 2.5 seconds to exit before it is killed;
-            // errors are ignored so the stop always finishes.
-            if (process != null) { try { await process.StandardInput.WriteLineAsync("{\"action\":\"shutdown\"}").ConfigureAwait(false); await process.StandardInput.FlushAsync().ConfigureAwait(false); if (!process.WaitForExit(2500)) process.Kill(); } catch { } if (process.HasExited) process.Close(); }
+            // The worker gets a shutdown request and 2.5 seconds to exit before it is killed, then
+            // one more second to end so that its handle is closed; errors are ignored so the stop
+            // always finishes.
+            if (process != null) { try { await process.StandardInput.WriteLineAsync("{\"action\":\"shutdown\"}").ConfigureAwait(false); await process.StandardInput.FlushAsync().ConfigureAwait(false); if (!process.WaitForExit(2500)) { process.Kill(); process.WaitForExit(1000); } } catch { } if (process.HasExited) process.Close(); }
             stopping = false;
         }
         /// <summary>

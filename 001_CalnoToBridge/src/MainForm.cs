@@ -165,11 +165,13 @@ namespace CalnoTo.Bridge
             updates.ProgressChanged += value => SafeUi(() => installUpdate.Text = "Загрузка " + value + "%");
             FormClosing += OnFormClosing;
             // The first status and frame refresh waits until the window is shown, so the layout
-            // has real sizes and a handle exists.
-            Shown += (sender, args) =>
+            // has real sizes and a handle exists. An installed caption module gets its microphone
+            // list then too.
+            Shown += async (sender, args) =>
             {
                 RefreshStatus(bridge.GetStatus());
                 RefreshFrameCards();
+                if (captions.Installed) await LoadCaptionMicrophonesAsync();
             };
         }
 
@@ -1210,7 +1212,11 @@ namespace CalnoTo.Bridge
             if (frameCards == null) return;
             rebuildingFrames = true;
             frameCards.SuspendLayout();
+            // The old cards and the fonts set on their controls are released, not only removed.
+            var removed = new List<Control>();
+            foreach (Control old in frameCards.Controls) removed.Add(old);
             frameCards.Controls.Clear();
+            foreach (Control old in removed) { foreach (Control item in old.Controls) if (item.Font != old.Font) item.Font.Dispose(); old.Dispose(); }
             frameContexts.Clear();
             int allowed = 0;
             string lastActivity = null;

@@ -257,7 +257,8 @@ namespace CalnoTo.Bridge
                 {
                     // The one-second timeout lets the loop notice cancellation even when no second
                     // launch ever signals.
-                    if (!showEvent.WaitOne(1000)) continue;
+                    // Exit may dispose the event between the check above and the wait.
+                    try { if (!showEvent.WaitOne(1000)) continue; } catch (ObjectDisposedException) { return; }
                     if (stop.IsCancellationRequested) return;
                     // BeginInvoke fails once the form is disposed during exit; the listener then
                     // stops.

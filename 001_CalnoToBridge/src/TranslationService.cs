@@ -174,9 +174,9 @@ namespace CalnoTo.Bridge
                     }
                     Notify(gpu ? "Проверяем ускорение видеокартой." : "Проверяем перевод на английский. После проверки он будет готов к запуску.", false);
                     // Validation runs against the staging folders and cannot be cancelled. If it
-                    // throws, the move below never happens and the previous install stays in
-                    // place.
-                    Validate(staging, gpu ? gpuStaging : "", gpu ? "cuda" : "cpu", CancellationToken.None).Wait(CancellationToken.None);
+                    // throws, its own exception is passed on, the move below never happens and the
+                    // previous install stays in place.
+                    Validate(staging, gpu ? gpuStaging : "", gpu ? "cuda" : "cpu", CancellationToken.None).GetAwaiter().GetResult();
                     // Only after a successful self-test is the old version deleted and staging
                     // moved into place.
                     if (Directory.Exists(final)) Directory.Delete(final, true); Directory.Move(staging, final);
@@ -206,6 +206,8 @@ namespace CalnoTo.Bridge
             // field.
             lock (gate) worker = current;
             Notify("Загружаем переводчик. Русские субтитры уже могут работать.", false);
+            // The reader runs until the worker's output ends. However it ends, the worker's
+            // process object is released after it.
             Task.Run(async delegate {
                 bool ready = false; var serializer = new JavaScriptSerializer();
                 string line;
@@ -227,7 +229,7 @@ namespace CalnoTo.Bridge
                         RecordFailure(data, 0, ""); Notify(FailureMessage(LastErrorCode, 0), true); ProcessJson.WriteLine(current, new Dictionary<string, object> { { "action", "stop" } });
                     }
                 }
-            });
+            }).ContinueWith(delegate { current.Dispose(); });
         }
         /// <summary>
         /// Phrases go only to the current worker; with no worker they are dropped. A write failure
