@@ -88,8 +88,8 @@ namespace CalnoTo.Bridge.Tests
                     Assert.Equal("Оверлей ФИ", placement.WidgetSource);
 
                     File.WriteAllText(Path.Combine(studio.Folder, "scene.json"), File.ReadAllText(Path.Combine(studio.Folder, "scene.json")).Replace("\"enabled\": true, \"layoutRevision\"", "\"enabled\": false, \"layoutRevision\""));
-                    StandIn.Until(() => !items().Contains("ФИ · Аватар"), "the avatar source to go");
-                    Assert.Empty(config.AvatarPlacements);
+                    // The placement is forgotten just after the source is removed.
+                    StandIn.Until(() => !items().Contains("ФИ · Аватар") && config.AvatarPlacements.Count == 0, "the avatar source and its placement to go");
                     Assert.Contains("Мой браузер", items());
                 }
             }

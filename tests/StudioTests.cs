@@ -105,8 +105,9 @@ namespace CalnoTo.Bridge.Tests
                 bridge.Start();
                 StandIn.Until(() => bridge.GetStatus().ServiceState == "connected", "the first poll");
                 studio.Control("/control/revoke", "{}");
-                StandIn.Until(() => !bridge.IsPaired, "the 401");
-                lock (states) Assert.Contains("error: Подключение отозвано. Создайте новый код в Студии", states);
+                // The token is dropped just before the status is raised, so wait for the status.
+                StandIn.Until(() => { lock (states) return states.Contains("error: Подключение отозвано. Создайте новый код в Студии"); }, "the 401");
+                Assert.False(bridge.IsPaired);
                 Assert.Equal("", ConfigStore.Load().DeviceToken);
             }
         }

@@ -111,8 +111,9 @@ namespace CalnoTo.Bridge.Tests
             Record(1, 12000, 30);
             Environment.SetEnvironmentVariable("ZALTETRA_WAVE_FAIL_AFTER", "1");
             avatar.StartAsync(Device).Wait();
-            StandIn.Until(() => !avatar.Running, "the failure");
-            Assert.StartsWith("Микрофон перестал передавать звук", Last());
+            // The session is marked stopped just before the message goes out, so wait for the message.
+            StandIn.Until(() => { lock (messages) return messages.Count > 0 && messages.Last().StartsWith("Микрофон перестал передавать звук"); }, "the failure");
+            Assert.False(avatar.Running);
             Assert.False(avatar.Busy);
         }
     }
