@@ -131,7 +131,7 @@ namespace CalnoTo.Bridge
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
             http = new HttpClient();
             http.Timeout = TimeSpan.FromSeconds(32);
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("ZalteTra/0.65.0");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("ZalteTra/" + Program.Version);
         }
 
         public async Task PairAsync(string code, CancellationToken cancellationToken)
@@ -159,7 +159,7 @@ namespace CalnoTo.Bridge
             {
                 { "cursor", cursor },
                 { "protocolVersion", 1 },
-                { "appVersion", "0.65.0" },
+                { "appVersion", Program.Version },
                 { "platform", Environment.OSVersion.VersionString },
                 { "capabilities", new[] { "obs:connection", "obs:sources", "obs:frames", "obs:stream-clock", "obs:camera", "obs:avatar" } },
                 { "avatar", status.Avatar },

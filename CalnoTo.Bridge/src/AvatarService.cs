@@ -86,11 +86,11 @@ namespace CalnoTo.Bridge
         }
         public string InstalledVersion
         {
-            get { return Installed ? "0.65.0" : ModulePackage.InstalledVersion(DirectoryPath, "catalog.json", "renderer.js"); }
+            get { return Installed ? Program.Version : ModulePackage.InstalledVersion(DirectoryPath, "catalog.json", "renderer.js"); }
         }
         public string DirectoryPath
         {
-            get { return Path.Combine(ConfigStore.DirectoryPath, "avatar", "0.65.0"); }
+            get { return Path.Combine(ConfigStore.DirectoryPath, "avatar", Program.Version); }
         }
         public bool Running { get { lock (sync) return active; } }
         public bool Checking { get { lock (sync) return checking; } }
@@ -119,7 +119,7 @@ namespace CalnoTo.Bridge
         {
             // The empty string means no host is running. The asset revision in the query makes the
             // page load fresh assets after a change.
-            get { lock (sync) return host == null ? "" : host.Url + "?bridge=0.65.0&assets=" + host.AssetRevision; }
+            get { lock (sync) return host == null ? "" : host.Url + "?bridge=" + Program.Version + "&assets=" + host.AssetRevision; }
         }
 
         /// <summary>
@@ -182,9 +182,9 @@ namespace CalnoTo.Bridge
             token.ThrowIfCancellationRequested();
             var serializer = new JavaScriptSerializer();
             var catalog = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(path, "catalog.json")));
-            // The catalog must report version 0.65.0 and list as many models as Models does.
+            // The catalog must report Program.Version and list as many models as Models does.
             // Otherwise the module is rejected as the wrong version.
-            if (JsonUtil.String(catalog, "version", "") != "0.65.0" || JsonUtil.Array(catalog, "models").Length != Models.Length)
+            if (JsonUtil.String(catalog, "version", "") != Program.Version || JsonUtil.Array(catalog, "models").Length != Models.Length)
                 throw new InvalidOperationException("Неверная версия модуля аватара.");
             foreach (AvatarModelChoice model in Models)
             {

@@ -28,7 +28,7 @@ namespace CalnoTo.Bridge {
         public bool Running { get { return worker != null; } }
         public bool Installing { get; private set; }
         public bool Busy { get { return Running || Installing || starting || stopping; } }
-        public string DirectoryPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalnoTo", "Captions", "v0.61.0"); } }
+        public string DirectoryPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalnoTo", "Captions", "v" + BridgeRuntime.Version); } }
         public bool UpdateAvailable { get { string root = Path.GetDirectoryName(DirectoryPath); return !Installed && (File.Exists(Path.Combine(root, "v0.60.4", "module.json")) || File.Exists(Path.Combine(root, "v0.60.3", "module.json")) || File.Exists(Path.Combine(root, "v0.60.0", "module.json"))); } }
         public bool Installed { get { return File.Exists(Path.Combine(DirectoryPath, "runtime", "python.exe")) && File.Exists(Path.Combine(DirectoryPath, "model", "v3_e2e_ctc.int8.onnx")) && File.Exists(Path.Combine(DirectoryPath, "module.json")) && File.Exists(Path.Combine(DirectoryPath, "audio_capture.py")) && File.Exists(Path.Combine(DirectoryPath, "speech_segments.py")); } }
         public CaptionService(AppConfig config) {

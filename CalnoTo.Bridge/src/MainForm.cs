@@ -269,7 +269,7 @@ namespace CalnoTo.Bridge
             avatarTrackingInstall.Text = trackingInstalling ? (cancelling ? "Отменяем…" : "Отменить установку") : service.Tracking.Installed ? "Переустановить захват движений" : service.Tracking.InstalledVersion.Length > 0 ? "Обновить захват движений" : "Установить захват движений";
             // The default text is written only when the label is empty, so a message from the last
             // install attempt is not overwritten on refresh.
-            if (avatarModuleStatus.Text.Length == 0) avatarModuleStatus.Text = service.Installed ? "Установлены аватары 0.65.0" : (service.InstalledVersion.Length > 0 ? "Найдена версия " + service.InstalledVersion + ". Обновите аватаров до 0.65.0" : "Установите персонажей, чтобы включить аватара");
+            if (avatarModuleStatus.Text.Length == 0) avatarModuleStatus.Text = service.Installed ? "Установлены аватары " + Program.Version : (service.InstalledVersion.Length > 0 ? "Найдена версия " + service.InstalledVersion + ". Обновите аватаров до " + Program.Version : "Установите персонажей, чтобы включить аватара");
             if (avatarTrackingModuleStatus.Text.Length == 0) avatarTrackingModuleStatus.Text = service.Tracking.Installed ? "Установлен захват движений 0.64.1" : (service.Tracking.InstalledVersion.Length > 0 ? "Найдена версия " + service.Tracking.InstalledVersion + ". Для списка камер обновите захват до 0.64.1" : "Сначала установите захват движений. После установки станет доступен список камер");
         }
 
@@ -507,7 +507,7 @@ namespace CalnoTo.Bridge
             add(paragraph("Если игра тормозит, отключите тело или руки. Захват работает на процессоре, отдельно от NVIDIA для перевода. При перекрытии рук или ног персонаж плавно возвращает их в спокойную позу."));
             add(paragraph("Кадр виден только вам в окне проверки. Видео не отправляется в Студию или на сервер."));
             avatarCameraDiagnostic = Button("Скопировать ошибку камеры", false); avatarCameraDiagnostic.Width = 310;
-            avatarCameraDiagnostic.Click += (sender, args) => { string diagnostic = bridge.Avatar.Tracking.LastDiagnostic; if (!string.IsNullOrWhiteSpace(diagnostic)) Clipboard.SetText("ZalteTra 0.65.0" + Environment.NewLine + diagnostic); };
+            avatarCameraDiagnostic.Click += (sender, args) => { string diagnostic = bridge.Avatar.Tracking.LastDiagnostic; if (!string.IsNullOrWhiteSpace(diagnostic)) Clipboard.SetText("ZalteTra " + Program.Version + Environment.NewLine + diagnostic); };
             add(avatarCameraDiagnostic);
             flow.SizeChanged += (sender, args) => { int width = Math.Max(220, flow.ClientSize.Width - 12); foreach (Control item in flow.Controls) { if (item is Label label) label.MaximumSize = new Size(width, 0); else if (item is ComboBox || item is FlowLayoutPanel || item is TableLayoutPanel) item.Width = width; } };
             return flow;
@@ -891,7 +891,7 @@ namespace CalnoTo.Bridge
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             root.Controls.Add(BuildHeader(), 0, 0);
             var updateStrip = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(51, 30, 18), Padding = new Padding(12, 6, 8, 6) };
-            updateBanner = new Label { Dock = DockStyle.Fill, Text = "Установлена версия 0.65.0", TextAlign = ContentAlignment.MiddleLeft, ForeColor = muted };
+            updateBanner = new Label { Dock = DockStyle.Fill, Text = "Установлена версия " + Program.Version, TextAlign = ContentAlignment.MiddleLeft, ForeColor = muted };
             installUpdate = Button("Установить обновление", true); installUpdate.Dock = DockStyle.Right; installUpdate.Width = 190; installUpdate.Visible = false;
             installUpdate.Click += async (sender, args) => await InstallAvailableUpdateAsync();
             updateStrip.Controls.Add(updateBanner); updateStrip.Controls.Add(installUpdate);
@@ -1427,10 +1427,8 @@ namespace CalnoTo.Bridge
             try
             {
                 var manifest = await updates.CheckAsync(lifetime.Token);
-                // Compares against the version string built into this file. It must be kept in
-                // step with the release version, along with the banner and copy-error texts.
-                if (UpdateService.IsNewer(manifest.Version, "0.65.0")) ShowAvailableUpdate(manifest);
-                else if (showCurrent) MessageBox.Show("У вас установлена актуальная версия 0.65.0.", "Обновления", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                if (UpdateService.IsNewer(manifest.Version, Program.Version)) ShowAvailableUpdate(manifest);
+                else if (showCurrent) MessageBox.Show("У вас установлена актуальная версия " + Program.Version + ".", "Обновления", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception error) { MessageBox.Show(error.Message, "Не удалось проверить обновления", MessageBoxButtons.OK, MessageBoxIcon.Hand); }
         }

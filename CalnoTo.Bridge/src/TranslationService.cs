@@ -86,7 +86,7 @@ namespace CalnoTo.Bridge
         {
             string previous = LastDiagnostic;
             LastErrorCode = JsonUtil.String(data, "code", "TRANSLATION_START_FAILED");
-            LastDiagnostic = "ZalteTra 0.65.0" + Environment.NewLine + "Translation module: 0.61.0" + Environment.NewLine + "Code: " + LastErrorCode + Environment.NewLine + "Stage: " + JsonUtil.String(data, "stage", "process") + Environment.NewLine + "Exception: " + JsonUtil.String(data, "exception", "") + Environment.NewLine + "Windows error: " + JsonUtil.Long(data, "winError", 0L) + Environment.NewLine + "Exit: 0x" + exitCode.ToString("X8") + Environment.NewLine + "Detail: " + JsonUtil.String(data, "detail", detail);
+            LastDiagnostic = "ZalteTra " + Program.Version + Environment.NewLine + "Translation module: 0.61.0" + Environment.NewLine + "Code: " + LastErrorCode + Environment.NewLine + "Stage: " + JsonUtil.String(data, "stage", "process") + Environment.NewLine + "Exception: " + JsonUtil.String(data, "exception", "") + Environment.NewLine + "Windows error: " + JsonUtil.Long(data, "winError", 0L) + Environment.NewLine + "Exit: 0x" + exitCode.ToString("X8") + Environment.NewLine + "Detail: " + JsonUtil.String(data, "detail", detail);
             if (previous != LastDiagnostic) Log.Write(LastDiagnostic);
         }
         /// <summary>
