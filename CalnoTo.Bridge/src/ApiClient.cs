@@ -125,10 +125,9 @@ namespace CalnoTo.Bridge
         public ApiClient(AppConfig config)
         {
             this.config = config;
-            // Adds TLS 1.3 next to TLS 1.2 through its raw enum value, because the named member is
-            // missing from this framework's enum. This setting is process-wide, so every
-            // ServicePoint created after this constructor runs picks it up.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+            // Adds TLS 1.3 next to TLS 1.2. This setting is process-wide, so every ServicePoint
+            // created after this constructor runs picks it up.
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             http = new HttpClient();
             http.Timeout = TimeSpan.FromSeconds(32);
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ZalteTra/" + Program.Version);

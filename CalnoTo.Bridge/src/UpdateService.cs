@@ -21,9 +21,7 @@ namespace CalnoTo.Bridge
         public UpdateService(AppConfig config)
         {
             this.config = config;
-            // 12288 is the SecurityProtocolType value for TLS 1.3, which the enum in this
-            // framework version does not name.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ZalteTra/" + Program.Version);
             // Copies from earlier runs are removed at startup; copies still locked by a running
             // updater are skipped.
