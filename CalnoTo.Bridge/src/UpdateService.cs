@@ -82,7 +82,7 @@ namespace CalnoTo.Bridge
                 throw new InvalidOperationException("Недопустимый файл обновления Bridge");
             // The hash must be exactly 64 lowercase hex characters; CheckAsync has already
             // lowercased it.
-            if (!Regex.IsMatch(JsonUtil.String(new Dictionary<string, object> { { "version", manifest.Sha256 } }, "version"), "^[a-f0-9]{64}$", RegexOptions.CultureInvariant))
+            if (!Regex.IsMatch(manifest.Sha256 ?? "", "^[a-f0-9]{64}$", RegexOptions.CultureInvariant))
                 throw new InvalidOperationException("Не указана контрольная сумма обновления");
             string directory = Path.Combine(ConfigStore.DirectoryPath, "updates");
             Directory.CreateDirectory(directory);
