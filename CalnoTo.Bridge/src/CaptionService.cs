@@ -54,7 +54,7 @@ namespace CalnoTo.Bridge {
             string original = Path.Combine(parent, "v0.60.0");
             if (!Installed) {
                 Notify("Скачиваем модуль субтитров 26.81 МБ...");
-                string finalZip = Path.Combine(parent, "captions.zip"), partialZip = finalZip + ".part", legacyZip = existingLegacyZip(target);
+                string finalZip = Path.Combine(parent, "captions.zip"), partialZip = finalZip + ".part", legacyZip = ExistingLegacyZip(target);
                 Directory.CreateDirectory(Path.GetDirectoryName(partialZip));
                 // A partial file larger than the expected size can never be resumed, so it is
                 // dropped; a shorter one is kept and appended to.
@@ -83,8 +83,8 @@ namespace CalnoTo.Bridge {
                     if (new FileInfo(partialZip).Length != BridgeRuntime.CaptionsSizeBytes) throw new InvalidOperationException("Загрузка модуля субтитров не завершилась.");
                     if (!string.Equals(FileSha256(partialZip), BridgeRuntime.CaptionsSha256, StringComparison.Ordinal)) { File.Delete(partialZip); throw new InvalidOperationException("Модуль субтитров повреждён. Скачайте установщик заново."); }
                     // Only a partial file that passes both checks becomes the final zip, so a
-                    // final zip that exists here was verified in this run or passed the checks at
-                    // line 64.
+                    // final zip that exists here was verified in this run or passed the checks
+                    // above.
                     File.Move(partialZip, finalZip);
                 }
                 Notify("Проверяем модуль субтитров 26.81 МБ...");
@@ -92,7 +92,6 @@ namespace CalnoTo.Bridge {
                 // cancelled install never leaves a half-written tree under the versioned path.
                 string temp = Path.Combine(parent, BridgeRuntime.Version + ".partial-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(temp);
-                string install = temp;
                 using (FileStream input = new FileStream(finalZip, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024)) {
                     using (System.IO.Compression.ZipArchive archive = new System.IO.Compression.ZipArchive(input, System.IO.Compression.ZipArchiveMode.Read, false)) {
                         long extractedBytes = 0;
@@ -100,21 +99,21 @@ namespace CalnoTo.Bridge {
                             // Entries with an empty name are directory entries; their folders are
                             // created on demand when files beneath them are written.
                             if (string.IsNullOrEmpty(entry.Name)) continue;
-                            string full = Path.GetFullPath(Path.Combine(install, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                            string full = Path.GetFullPath(Path.Combine(temp, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                             // Every resolved path must stay under the extraction directory; an
                             // entry such as "../x" resolves outside it and aborts the whole
                             // install.
-                            if (!full.StartsWith(Path.GetFullPath(install) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("В модуле субтитров обнаружен запрещённый путь.");
+                            if (!full.StartsWith(Path.GetFullPath(temp) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("В модуле субтитров обнаружен запрещённый путь.");
                             Directory.CreateDirectory(Path.GetDirectoryName(full));
                             using (Stream source = entry.Open(), output = new FileStream(full, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024)) source.CopyTo(output); extractedBytes += entry.Length; Notify("Проверяем модуль субтитров: " + AppInfo.Megabytes(extractedBytes) + " / 83.50 МБ");
                         }
                         // The old target is removed before the self-test so the move below can
                         // succeed, since the move fails when the destination exists.
-                        if (System.IO.Directory.Exists(target)) Directory.Delete(target, true);
+                        if (Directory.Exists(target)) Directory.Delete(target, true);
                         Notify("Завершаем проверку файлов...");
                         // The self-test runs against the extracted copy; if it throws, the temp
                         // directory is left in place and the target is not created.
-                        await CheckModuleAsync(install, token).ConfigureAwait(false);
+                        await CheckModuleAsync(temp, token).ConfigureAwait(false);
                     }
                 }
                 // The move happens only after extraction and the self-test have both succeeded.
@@ -128,7 +127,7 @@ namespace CalnoTo.Bridge {
             foreach (string obsolete in new [] { legacy, previous, original }) if (Directory.Exists(obsolete)) { try { Directory.Delete(obsolete, true); } catch (Exception) { } }
         }
 
-        private static string existingLegacyZip(string current) {
+        private static string ExistingLegacyZip(string current) {
             string releases = Path.GetDirectoryName(current);
             // Only a zip whose length equals the expected size is offered for copying; its hash is
             // checked after it has been copied.
@@ -143,7 +142,7 @@ namespace CalnoTo.Bridge {
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024)) return BitConverter.ToString(h.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
         private Process StartWorker(string root, string arguments) {
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(root, "runtime", "python.exe")) { Arguments = "-I -u \"" + System.IO.Path.Combine(root, "worker.py") + "\" " + arguments, WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(root, "runtime", "python.exe")) { Arguments = "-I -u \"" + Path.Combine(root, "worker.py") + "\" " + arguments, WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
             Process process = Process.Start(info);
             try { process.PriorityClass = ProcessPriorityClass.BelowNormal; } catch { }
             // Standard error is read and discarded so the worker cannot block on a full pipe.
@@ -157,7 +156,7 @@ namespace CalnoTo.Bridge {
             try {
                 // The thread count is raised to at least 1, so a zero or negative setting still
                 // runs the self-test.
-                await process.StandardInput.WriteLineAsync("{\"action\":\"self-test\",\"threads\":" + Math.Max(1, config.CaptionThreads).ToString() + "}").ConfigureAwait(false);
+                await process.StandardInput.WriteLineAsync("{\"action\":\"self-test\",\"threads\":" + Math.Max(1, config.CaptionThreads) + "}").ConfigureAwait(false);
                 await process.StandardInput.FlushAsync().ConfigureAwait(false);
                 Task reader = Task.Run(async delegate() {
                     string line; while ((line = await process.StandardOutput.ReadLineAsync().ConfigureAwait(false)) != null) { Dictionary<string, object> data = json.Deserialize<Dictionary<string, object>>(line); if (JsonUtil.String(data, "event", "") == "self-test" && JsonUtil.Bool(data, "ok", false)) ok = true; }
