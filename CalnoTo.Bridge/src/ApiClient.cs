@@ -267,10 +267,10 @@ namespace CalnoTo.Bridge
                         // Error text is read from "error.message" first and then from a plain
                         // string "error". If a field exists but is empty, or "error" is an object
                         // without a message, the message falls back to the HTTP status just below.
-                        var code = JsonUtil.String(error, "message", parsed.ContainsKey("error") && parsed["error"] is Dictionary<string, object> ? "" : JsonUtil.String(parsed, "error", "Ошибка сервиса."));
+                        var message = JsonUtil.String(error, "message", parsed.ContainsKey("error") && parsed["error"] is Dictionary<string, object> ? "" : JsonUtil.String(parsed, "error", "Ошибка сервиса."));
                         // ErrorCode is always empty here, so callers can only branch on
                         // StatusCode.
-                        throw new BridgeApiException(String.IsNullOrWhiteSpace(code) ? "Ошибка сервиса: HTTP " + (int)response.StatusCode : code, (int)response.StatusCode, "");
+                        throw new BridgeApiException(String.IsNullOrWhiteSpace(message) ? "Ошибка сервиса: HTTP " + (int)response.StatusCode : message, (int)response.StatusCode, "");
                     }
                     return parsed;
                 }

@@ -359,11 +359,11 @@ namespace CalnoTo.Bridge
             {
                 EnsureHost();
                 if (string.IsNullOrWhiteSpace(key)) throw new InvalidOperationException("Выберите микрофон.");
-                string locked = string.Equals(config.AvatarInputMode, "combo", StringComparison.OrdinalIgnoreCase) ? "Комбо" :
+                string mode = string.Equals(config.AvatarInputMode, "combo", StringComparison.OrdinalIgnoreCase) ? "Комбо" :
                     hands && body ? "Рука + тело" : hands ? "Рука" : body ? "Тело" : "Лицо";
                 // When both hands and body are asked for, that mode is used even in combo input
                 // mode.
-                if (!await Tracking.TryStartPreviewAsync(hands && body ? "Рука + тело" : locked, token).ConfigureAwait(false))
+                if (!await Tracking.TryStartPreviewAsync(hands && body ? "Рука + тело" : mode, token).ConfigureAwait(false))
                     throw new InvalidOperationException("Камера уже занята.");
                 FinishCameraCheck();
             }

@@ -403,8 +403,8 @@ namespace CalnoTo.Bridge
                     if (info.Length > 2 * 1024 * 1024)
                     {
                         var lines = File.ReadAllLines(ConfigStore.LogPath, Encoding.UTF8);
-                        var kept = Math.Max(0, lines.Length - 2500);
-                        File.WriteAllLines(ConfigStore.LogPath, new ArraySegment<string>(lines, kept, lines.Length - kept), Encoding.UTF8);
+                        var skipped = Math.Max(0, lines.Length - 2500);
+                        File.WriteAllLines(ConfigStore.LogPath, new ArraySegment<string>(lines, skipped, lines.Length - skipped), Encoding.UTF8);
                     }
                 }
                 catch

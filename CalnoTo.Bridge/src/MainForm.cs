@@ -780,11 +780,11 @@ namespace CalnoTo.Bridge
             cards.Controls.Add(frameCards); cards.Controls.Add(header);
             layout.Controls.Add(cards, 0, 2);
             var actionsPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(0, 8, 0, 0), BackColor = background };
-            var check = Button("Применить разрешённые авторамки", true); check.Width = 275;
-            check.Click += async (sender, args) => await RunManualActionAsync("apply-frame-layout");
+            var applyAllowed = Button("Применить разрешённые авторамки", true); applyAllowed.Width = 275;
+            applyAllowed.Click += async (sender, args) => await RunManualActionAsync("apply-frame-layout");
             var restore = Button("Вернуть исходное расположение", false); restore.Width = 245;
             restore.Click += async (sender, args) => await RunManualActionAsync("restore-frame-layout");
-            actionsPanel.Controls.Add(check); actionsPanel.Controls.Add(restore);
+            actionsPanel.Controls.Add(applyAllowed); actionsPanel.Controls.Add(restore);
             layout.Controls.Add(actionsPanel, 0, 3);
             page.Controls.Add(layout);
             page.Resize += (sender, args) => { layout.Width = Math.Max(760, page.ClientSize.Width - 24); ResizeFrameCards(); };
@@ -850,14 +850,14 @@ namespace CalnoTo.Bridge
             autostart.CheckedChanged += (sender, args) => { config.StartWithWindows = autostart.Checked; ConfigStore.Save(config); };
             auto.Controls.Add(autostart); layout.Controls.Add(auto, 0, 1);
 
-            var updates = SettingsPanel("Обновления Bridge", "Проверяем файл по размеру и SHA-256. Настройки и подключение сохраняются после обновления.");
+            var updatesPanel = SettingsPanel("Обновления Bridge", "Проверяем файл по размеру и SHA-256. Настройки и подключение сохраняются после обновления.");
             updateMode = Combo(); updateMode.SetBounds(20, 65, 310, 34);
             updateMode.Items.AddRange(new object[] { "Сообщать о новых версиях", "Устанавливать автоматически", "Проверять только вручную" });
             updateMode.SelectedIndex = config.UpdateMode == "automatic" ? 1 : config.UpdateMode == "manual" ? 2 : 0;
             updateMode.SelectedIndexChanged += (sender, args) => { config.UpdateMode = updateMode.SelectedIndex == 1 ? "automatic" : updateMode.SelectedIndex == 2 ? "manual" : "notify"; ConfigStore.Save(config); };
             var check = Button("Проверить сейчас", false); check.SetBounds(345, 64, 170, 36);
             check.Click += async (sender, args) => await CheckUpdatesAsync(true);
-            updates.Controls.Add(check); updates.Controls.Add(updateMode); layout.Controls.Add(updates, 0, 2);
+            updatesPanel.Controls.Add(check); updatesPanel.Controls.Add(updateMode); layout.Controls.Add(updatesPanel, 0, 2);
 
             var privacy = SettingsPanel("Подключение и безопасность", "Токен кабинета и пароль OBS защищены средствами текущей учётной записи Windows.");
             var forget = Button("Забыть подключение на этом ПК", false); forget.SetBounds(20, 65, 270, 34);
@@ -1005,10 +1005,10 @@ namespace CalnoTo.Bridge
             var purpose = new Panel { Dock = DockStyle.Fill, BackColor = panel, Padding = new Padding(18), Margin = new Padding(0, 0, 0, 8) };
             var action = new Label { Left = 18, Top = 14, Width = 600, Height = 24, Text = "Что делает Bridge", Font = new Font(Font, FontStyle.Bold), ForeColor = text };
             var purposeCopy = new Label { Left = 18, Top = 40, Width = 880, Height = 38, Text = "Bridge размещает источники OBS внутри рамок и распознаёт речь для субтитров на этом ПК. Активности, платежи, бегущая строка и QR работают без Bridge. Применяйте макет в редакторе сцены.", ForeColor = muted };
-            var frames = Button("Настроить рамки", false); frames.SetBounds(18, 79, 180, 34);
-            frames.Click += (sender, args) => ShowPage("frames");
+            var configureFrames = Button("Настроить рамки", false); configureFrames.SetBounds(18, 79, 180, 34);
+            configureFrames.Click += (sender, args) => ShowPage("frames");
             purpose.Resize += (sender, args) => purposeCopy.Width = Math.Max(320, purpose.ClientSize.Width - 36);
-            purpose.Controls.Add(frames); purpose.Controls.Add(purposeCopy); purpose.Controls.Add(action); layout.Controls.Add(purpose, 0, 3);
+            purpose.Controls.Add(configureFrames); purpose.Controls.Add(purposeCopy); purpose.Controls.Add(action); layout.Controls.Add(purpose, 0, 3);
 
             var tray = new Label { Dock = DockStyle.Fill, Padding = new Padding(8, 14, 8, 0), ForeColor = muted, Text = "Окно можно закрыть: Bridge продолжит работать в трее. Полный выход — через меню значка рядом с часами." };
             layout.Controls.Add(tray, 0, 4);
@@ -1082,8 +1082,8 @@ namespace CalnoTo.Bridge
         /// </summary>
         private async Task RefreshInventoryAsync(bool showErrors)
         {
-            var service = bridge.GetStatus();
-            if (service.Obs.State != "connected" && showErrors)
+            var status = bridge.GetStatus();
+            if (status.Obs.State != "connected" && showErrors)
             {
                 MessageBox.Show("Сначала подключите Bridge к OBS. Список сцен не может прийти напрямую из вашего сайта.", "OBS не подключён", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

@@ -239,8 +239,8 @@ namespace CalnoTo.Bridge
         private string ReadyMessage() { return activeDevice == "cuda" ? "Перевод на английский · видеокарта NVIDIA" : "Перевод на английский · процессор, до 2 потоков"; }
         public void DeliveryFailed(Exception error)
         {
-            var api = error as BridgeApiException; var data = new Dictionary<string, object> { { "code", "DELIVERY_FAILED" }, { "stage", "website" }, { "exception", error.GetType().Name } };
-            RecordFailure(data, 0, "HTTP status: " + (api == null ? 0 : api.StatusCode));
+            var apiError = error as BridgeApiException; var data = new Dictionary<string, object> { { "code", "DELIVERY_FAILED" }, { "stage", "website" }, { "exception", error.GetType().Name } };
+            RecordFailure(data, 0, "HTTP status: " + (apiError == null ? 0 : apiError.StatusCode));
             Notify(FailureMessage(LastErrorCode, 0), true);
         }
         /// <summary>
