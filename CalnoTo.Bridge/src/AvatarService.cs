@@ -67,10 +67,10 @@ namespace CalnoTo.Bridge
                 // Peak and receivedAudio only grow here. CheckAsync resets them before a check and
                 // reads them afterwards to decide whether any sound arrived at all.
                 lock (sync) { level = value; peak = Math.Max(peak, value); lastAudio = DateTime.UtcNow; receivedAudio = true; }
-                var l = Level;
+                var handler = Level;
                 // The UI meter gets value * 800 capped at 100. For example, 0.05 shows as 40, and
                 // anything from 0.125 up shows as 100.
-                if (l != null) l((int)Math.Min(100, value * 800));
+                if (handler != null) handler((int)Math.Min(100, value * 800));
             };
             microphone.Failed += message =>
             {
@@ -311,14 +311,14 @@ namespace CalnoTo.Bridge
                 microphone.Start(key);
                 Notify("Проверка 8 секунд. Говорите обычным голосом. В эфире аватар пока скрыт.", false);
                 await Task.Delay(8000, session.Token).ConfigureAwait(false);
-                double p; bool heard;
-                lock (sync) { p = peak; heard = receivedAudio; }
+                double loudest; bool heard;
+                lock (sync) { loudest = peak; heard = receivedAudio; }
                 // No samples at all and a peak below the threshold are both reported as errors,
                 // each with its own advice.
                 Notify(!heard ? "Микрофон не передал звук. Проверьте устройство и доступ к нему в Windows." :
-                    p < config.AvatarThreshold ? "Сигнал слишком тихий. Проверьте микрофон или выберите «Тихий голос»." :
+                    loudest < config.AvatarThreshold ? "Сигнал слишком тихий. Проверьте микрофон или выберите «Тихий голос»." :
                     "Голос слышно. Теперь нажмите «Начать».",
-                    !heard || p < config.AvatarThreshold);
+                    !heard || loudest < config.AvatarThreshold);
             }
             finally
             {
@@ -495,9 +495,9 @@ namespace CalnoTo.Bridge
                 if (host != null) host.Dispose(); host = null;
             }
         }
-        private void Notify(string message, bool error) { Action<string, bool> c = Changed; if (c != null) c(message, error); }
-        private void Refresh() { Action c = ControlsChanged; if (c != null) c(); }
-        private void Status(string m) { Notify(m, false); }
+        private void Notify(string message, bool error) { Action<string, bool> handler = Changed; if (handler != null) handler(message, error); }
+        private void Refresh() { Action handler = ControlsChanged; if (handler != null) handler(); }
+        private void Status(string message) { Notify(message, false); }
         public void Dispose() { Tracking.Dispose(); microphone.Dispose(); CloseHost(); }
     }
 

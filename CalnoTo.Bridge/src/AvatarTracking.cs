@@ -329,19 +329,19 @@ namespace CalnoTo.Bridge
         internal static Dictionary<string, object> Sanitize(Dictionary<string, object> raw)
         {
             Dictionary<string, object> face = null, pose = null;
-            var f = JsonUtil.Dictionary(raw, "face");
-            var head = JsonUtil.Array(f, "head");
+            var faceData = JsonUtil.Dictionary(raw, "face");
+            var head = JsonUtil.Array(faceData, "head");
             if (head.Length == 3)
             {
-                var h = new double[3];
+                var headValues = new double[3];
                 // Each head value must parse as a finite number and is clamped to ±1.2. For
                 // example, "2.5" becomes 1.2, while "abc" or NaN becomes 0. Without exactly three
                 // values the whole face is null.
-                for (int i = 0; i < 3; i++) { double v; h[i] = double.TryParse(Convert.ToString(head[i], CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out v) && !double.IsNaN(v) && !double.IsInfinity(v) ? Math.Max(-1.2, Math.Min(1.2, v)) : 0; }
-                face = new Dictionary<string, object> { { "head", h }, { "mouth", Number(f, "mouth", 0, 1) }, { "blinkLeft", Number(f, "blinkLeft", 0, 1) }, { "blinkRight", Number(f, "blinkRight", 0, 1) }, { "smile", Number(f, "smile", 0, 1) } };
+                for (int i = 0; i < 3; i++) { double v; headValues[i] = double.TryParse(Convert.ToString(head[i], CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out v) && !double.IsNaN(v) && !double.IsInfinity(v) ? Math.Max(-1.2, Math.Min(1.2, v)) : 0; }
+                face = new Dictionary<string, object> { { "head", headValues }, { "mouth", Number(faceData, "mouth", 0, 1) }, { "blinkLeft", Number(faceData, "blinkLeft", 0, 1) }, { "blinkRight", Number(faceData, "blinkRight", 0, 1) }, { "smile", Number(faceData, "smile", 0, 1) } };
             }
-            var p = JsonUtil.Dictionary(raw, "pose");
-            var world = Points(p, "world", 33); var points = Points(p, "points", 33);
+            var poseData = JsonUtil.Dictionary(raw, "pose");
+            var world = Points(poseData, "world", 33); var points = Points(poseData, "points", 33);
             // The pose is sent only when both the world and image point sets are complete.
             if (world != null && points != null) pose = new Dictionary<string, object> { { "world", world }, { "points", points } };
             var hands = new List<object>();
@@ -351,9 +351,9 @@ namespace CalnoTo.Bridge
                 // sets and a confidence of at least 0.70.
                 if (hands.Count == 2) break;
                 var data = item as Dictionary<string, object>;
-                var side = JsonUtil.String(data, "side", ""); var p21 = Points(data, "points", 21); var w = Points(data, "world", 21);
+                var side = JsonUtil.String(data, "side", ""); var handPoints = Points(data, "points", 21); var handWorld = Points(data, "world", 21);
                 var confidence = Number(data, "confidence", 0, 1);
-                if ((side == "Left" || side == "Right") && p21 != null && w != null && confidence >= 0.70) hands.Add(new Dictionary<string, object> { { "side", side }, { "points", p21 }, { "world", w }, { "confidence", confidence } });
+                if ((side == "Left" || side == "Right") && handPoints != null && handWorld != null && confidence >= 0.70) hands.Add(new Dictionary<string, object> { { "side", side }, { "points", handPoints }, { "world", handWorld }, { "confidence", confidence } });
             }
             return new Dictionary<string, object> { { "face", face }, { "pose", pose }, { "hands", hands.ToArray() }, { "bodyTracking", JsonUtil.Bool(raw, "bodyTracking", false) }, { "handTracking", JsonUtil.Bool(raw, "handTracking", false) }, { "calibrated", JsonUtil.Bool(raw, "calibrated", false) } };
         }
@@ -399,23 +399,23 @@ namespace CalnoTo.Bridge
         /// </summary>
         public async Task StopAsync(Process owner = null)
         {
-            Process p; Task r;
+            Process stopped; Task stoppedReader;
             // The process is detached under the lock before it is told to stop. From then on
             // Snapshot, Command and the stall monitor all see no process, even though the worker
             // and its reader may still be running.
-            lock (gate) { if (owner != null && process != owner) return; p = process; process = null; state = null; r = reader; if (monitor != null) { monitor.Cancel(); monitor.Dispose(); monitor = null; } }
-            if (p != null)
+            lock (gate) { if (owner != null && process != owner) return; stopped = process; process = null; state = null; stoppedReader = reader; if (monitor != null) { monitor.Cancel(); monitor.Dispose(); monitor = null; } }
+            if (stopped != null)
             {
-                try { ProcessJson.WriteLine(p, new Dictionary<string, object> { { "command", "stop" } }); } catch { }
-                var waitTask = Task.Run(() => { try { p.WaitForExit(); } catch { } });
+                try { ProcessJson.WriteLine(stopped, new Dictionary<string, object> { { "command", "stop" } }); } catch { }
+                var waitTask = Task.Run(() => { try { stopped.WaitForExit(); } catch { } });
                 // The worker gets 3.5 s to act on the stop command and exit by itself. Only after
                 // that is it killed.
-                if (await Task.WhenAny(waitTask, Task.Delay(3500)).ConfigureAwait(false) != waitTask) Kill(p);
+                if (await Task.WhenAny(waitTask, Task.Delay(3500)).ConfigureAwait(false) != waitTask) Kill(stopped);
                 // After a kill, exit gets up to 1 s more. Stopping is bounded at about 5.5 s plus
                 // the reader wait, even if the process never exits.
                 await Task.WhenAny(waitTask, Task.Delay(1000)).ConfigureAwait(false);
-                if (r != null) await Task.WhenAny(r, Task.Delay(1000)).ConfigureAwait(false);
-                p.Dispose();
+                if (stoppedReader != null) await Task.WhenAny(stoppedReader, Task.Delay(1000)).ConfigureAwait(false);
+                stopped.Dispose();
             }
             Refresh();
         }

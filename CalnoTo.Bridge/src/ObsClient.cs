@@ -19,7 +19,7 @@ internal sealed partial class ObsClient : IDisposable {
  readonly SemaphoreSlim frameLayoutLock=new SemaphoreSlim(1,1);
  readonly SemaphoreSlim requestLock=new SemaphoreSlim(1,1);
 internal static bool AvatarOwnedUrl(string value,AppConfig config){
- Uri u; return Uri.TryCreate(value,UriKind.Absolute,out u) && u.Scheme=="http" && u.Host=="127.0.0.1" && u.AbsolutePath=="/"+config.AvatarSecret+"/";
+ Uri uri; return Uri.TryCreate(value,UriKind.Absolute,out uri) && uri.Scheme=="http" && uri.Host=="127.0.0.1" && uri.AbsolutePath=="/"+config.AvatarSecret+"/";
 }
 /// <summary>
 /// The fragment is ignored. Scheme, authority, path and query must all match.
@@ -32,12 +32,12 @@ internal static bool SameWidgetUrl(string value,string expected){
 /// If several items match both the id and the name, the last one wins. The UUID is checked only
 /// when one was saved.
 /// </summary>
-async Task<bool> OwnAvatarAsync(AvatarPlacement p,AppConfig config,CancellationToken token){
- var metadata=await RequestAsync("GetSceneItemList",new Dictionary<string,object>{{ "sceneName",p.SceneName }},token).ConfigureAwait(false);
+async Task<bool> OwnAvatarAsync(AvatarPlacement placement,AppConfig config,CancellationToken token){
+ var metadata=await RequestAsync("GetSceneItemList",new Dictionary<string,object>{{ "sceneName",placement.SceneName }},token).ConfigureAwait(false);
  object[] items=JsonUtil.Array(metadata,"sceneItems"); Dictionary<string,object> found=null;
- foreach(object value in items){ var c=value as Dictionary<string,object>; if(JsonUtil.Long(c,"sceneItemId",-1)==p.ItemId && JsonUtil.String(c,"sourceName","")==p.SourceName) found=c; }
- if(found==null || p.SourceUuid.Length>0 && JsonUtil.String(found,"sourceUuid","")!=p.SourceUuid) return false;
- var settings=await RequestAsync("GetInputSettings",new Dictionary<string,object>{{ "inputName",p.SourceName }},token).ConfigureAwait(false);
+ foreach(object value in items){ var item=value as Dictionary<string,object>; if(JsonUtil.Long(item,"sceneItemId",-1)==placement.ItemId && JsonUtil.String(item,"sourceName","")==placement.SourceName) found=item; }
+ if(found==null || placement.SourceUuid.Length>0 && JsonUtil.String(found,"sourceUuid","")!=placement.SourceUuid) return false;
+ var settings=await RequestAsync("GetInputSettings",new Dictionary<string,object>{{ "inputName",placement.SourceName }},token).ConfigureAwait(false);
  return JsonUtil.String(settings,"inputKind","")=="browser_source" && AvatarOwnedUrl(JsonUtil.String(JsonUtil.Dictionary(settings,"inputSettings"),"url",""),config);
 }
 static Dictionary<string,object> ItemData(string scene,int id){ return new Dictionary<string,object>{{ "sceneName",scene },{ "sceneItemId",id }}; }

@@ -34,7 +34,7 @@ namespace CalnoTo.Bridge
         public string GpuPath { get { return Path.Combine(ConfigStore.DirectoryPath, "TranslationGpu", "v0.61.0"); } }
         public bool Installed { get { return File.Exists(Path.Combine(DirectoryPath, "worker.py")) && File.Exists(Path.Combine(DirectoryPath, "model", "model.bin")) && File.Exists(Path.Combine(DirectoryPath, "module.json")); } }
         public bool GpuInstalled { get { return File.Exists(Path.Combine(GpuPath, "cublas64_12.dll")); } }
-        private void Notify(string message, bool error = false) { Action<string, bool> h = Changed; if (h != null) h(message, error); }
+        private void Notify(string message, bool error = false) { Action<string, bool> handler = Changed; if (handler != null) handler(message, error); }
         /// <summary>
         /// Starts the Python bootstrap with stdout/stderr redirected as UTF-8. Stdin stays open
         /// because every request is written to it as one JSON line, and closing it is how Stop asks
@@ -217,7 +217,7 @@ namespace CalnoTo.Bridge
                     // The device the worker actually reports replaces the one that was requested.
                     // The ready message is shown once per worker.
                     if (kind == "ready" && !ready) { ready = true; activeDevice = JsonUtil.String(data, "device", "cpu"); Notify(ReadyMessage()); }
-                    else if (kind == "translation") { var segments = new List<object>(); foreach (object segment in JsonUtil.Array(data, "segments")) segments.Add(segment); Action<string, string, string, object[]> h = Translated; if (h != null) h(session, JsonUtil.String(data, "phraseId", ""), JsonUtil.String(data, "text", ""), segments.ToArray()); }
+                    else if (kind == "translation") { var segments = new List<object>(); foreach (object segment in JsonUtil.Array(data, "segments")) segments.Add(segment); Action<string, string, string, object[]> handler = Translated; if (handler != null) handler(session, JsonUtil.String(data, "phraseId", ""), JsonUtil.String(data, "text", ""), segments.ToArray()); }
                     else if (kind == "error")
                     {
                         // A worker that reported its error is no longer the current one, so later
