@@ -121,7 +121,7 @@ namespace CalnoTo.Bridge
             public CheckBox Allow;
             public Button Apply;
             public Label State;
-            public Label Visible;
+            public Label FrameState;
             public Label SceneLabel;
             public Label SourceLabel;
             public Label Target;
@@ -1280,7 +1280,7 @@ namespace CalnoTo.Bridge
             var allow = new ReadableCheckBox { Left = 18, Top = 145, Width = 510, Height = 38, Text = frame.Camera ? "Обновлять камеру после применения макета" : "Разрешить авторазмещение этой рамки", Checked = binding.Enabled, BackColor = panel, ForeColor = text, UseVisualStyleBackColor = false };
             var apply = Button(frame.Camera ? "Настроить кадр" : "Разместить и проверить", false); apply.Height = 34;
             var state = new Label { Left = 535, Top = 155, Width = 250, Height = 22, ForeColor = muted };
-            var context = new FrameCardContext { Frame = frame, Binding = binding, Card = card, Scene = scene, Source = source, Allow = allow, Apply = apply, State = state, Visible = frameState, SceneLabel = sceneLabel, SourceLabel = sourceLabel, Target = target };
+            var context = new FrameCardContext { Frame = frame, Binding = binding, Card = card, Scene = scene, Source = source, Allow = allow, Apply = apply, State = state, FrameState = frameState, SceneLabel = sceneLabel, SourceLabel = sourceLabel, Target = target };
             frameContexts.Add(context);
             scene.SelectedIndexChanged += (sender, args) => {
                 if (rebuildingFrames) return;
@@ -1326,7 +1326,7 @@ namespace CalnoTo.Bridge
             context.Scene.SetBounds(x, 70, comboWidth, 34);
             context.Source.SetBounds(secondX, 70, comboWidth, 34);
             context.Apply.SetBounds(buttonX, 69, buttonWidth, 36);
-            context.Visible.Left = Math.Max(540, width - context.Visible.Width - 18);
+            context.FrameState.Left = Math.Max(540, width - context.FrameState.Width - 18);
             context.State.Left = Math.Max(535, width - context.State.Width - 18);
             context.Target.Width = Math.Max(320, width - 36);
         }
