@@ -38,11 +38,11 @@ namespace CalnoTo.Bridge.Updater {
                     // non-zero.
                     if (installerProcess == null || !installerProcess.WaitForExit(180000) || installerProcess.ExitCode != 0) return 5;
                     string relaunch = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ZalteTra", "ZalteTra.exe");
-                    if (File.Exists(relaunch)) { ProcessStartInfo app = new ProcessStartInfo(); app.FileName = relaunch; app.UseShellExecute = true; Process.Start(app); }
+                    if (File.Exists(relaunch)) { ProcessStartInfo restart = new ProcessStartInfo(); restart.FileName = relaunch; restart.UseShellExecute = true; Process.Start(restart); }
                     return 0;
                 }
             } catch { return 1; }
         }
-        static string Sha256(Stream s) { using (SHA256 h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(s)).Replace("-", "").ToLowerInvariant(); }
+        static string Sha256(Stream stream) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
     }
 }
