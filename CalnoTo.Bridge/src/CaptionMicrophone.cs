@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Windows.Forms;
-
 namespace CalnoTo.Bridge {
 /// <summary>
 /// ToString returns Name so list controls show the display name.
