@@ -371,9 +371,9 @@ namespace CalnoTo.Bridge
             var result = new object[count];
             for (int i = 0; i < count; i++)
             {
-                var p = raw[i] as Dictionary<string, object>; if (p == null) return null;
+                var point = raw[i] as Dictionary<string, object>; if (point == null) return null;
                 // Coordinates are clamped to ±4 and visibility to 0..1.
-                result[i] = new Dictionary<string, object> { { "x", Number(p, "x", -4, 4) }, { "y", Number(p, "y", -4, 4) }, { "z", Number(p, "z", -4, 4) }, { "visibility", Number(p, "visibility", 0, 1) } };
+                result[i] = new Dictionary<string, object> { { "x", Number(point, "x", -4, 4) }, { "y", Number(point, "y", -4, 4) }, { "z", Number(point, "z", -4, 4) }, { "visibility", Number(point, "visibility", 0, 1) } };
             }
             return result;
         }
